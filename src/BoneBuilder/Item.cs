@@ -23,7 +23,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow.Interaction;
-using Random = UnityEngine.Random;
 
 namespace BoneBuilder
 {

@@ -9,7 +9,6 @@
 using MelonLoader;
 using System.IO.Compression;
 using UnityEngine;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;

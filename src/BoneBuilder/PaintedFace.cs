@@ -109,7 +109,7 @@ internal sealed class PaintedFace
         {
             // The pixel centre is measured from a; pixels that FinishGeometry.InStroke accepts are
             // overwritten, not blended.
-            Vector2 p = new((x + .5f) * size.x / width, (y + .5f) * size.y / height) - a;
+            Vector2 p = new Vector2((x + .5f) * size.x / width, (y + .5f) * size.y / height) - a;
             if (FinishGeometry.InStroke(p.x, p.y, d.x, d.y, radius)) pixels[y * width + x] = color;
         }
         int w = right - left + 1, h = top - bottom + 1;

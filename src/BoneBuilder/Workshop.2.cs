@@ -276,7 +276,7 @@ internal sealed partial class Workshop
         if (!contactNailMesh) contactNailMesh = NailGeometry().Build(out float _);
         face.gameObject.AddComponent<MeshFilter>().sharedMesh = contactNailMesh;
         face.gameObject.AddComponent<MeshRenderer>().sharedMaterial = tool.Visual.Find("ContactTip").GetComponent<Renderer>().sharedMaterial;
-        Fastener pin = new Fastener { Kind = tool.alternate ? Kind.LongNail : Kind.ShortNail, A = stock, Face = face, SurfaceLocal = stock.Root.InverseTransformPoint(point), AxisLocal = stock.Root.InverseTransformDirection(tool.Probe.forward), Depth = 1f, Complete = true };
+        Fastener pin = new Fastener { Kind = tool.alternate ? Kind.LongNail : Kind.Nail, A = stock, Face = face, SurfaceLocal = stock.Root.InverseTransformPoint(point), AxisLocal = stock.Root.InverseTransformDirection(tool.Probe.forward), Depth = 1f, Complete = true };
         pin.Position(); face.SetParent(Driver(stock.Stock).transform, true); nails.Add(pin); visualRevision++;
         Pierce(pin);
         UpdateSupport(pin);

@@ -390,7 +390,7 @@ internal sealed partial class Workshop
                 0.12f * 0.12f) continue;
             pendingNail[index] = true;
             MelonCoroutines.Start(DeliverNail(hand, index,
-                i == 0 ? Kind.ConstructionNail : Kind.LongNail, supplyGeneration));
+                i == 0 ? Kind.Nail : Kind.LongNail, supplyGeneration));
             return;
         }
     }

@@ -549,7 +549,7 @@ internal sealed partial class Workshop
         // clips keep opposite halves.
         StockSolid right = solid.Clip(new Plane(-plane.normal, -plane.distance));
         if (left == null || right == null) return;
-        // token lets PlaceSplitOffcut tell whether its request is still the board's current one.
+        // token lets CutJob tell whether its request is still the board's current one.
         int token = ++serial;
         // Claim the request only once both halves exist, so a failed clip does
         // not block the next attempt.
@@ -562,7 +562,7 @@ internal sealed partial class Workshop
             var pending = AssetSpawner.SpawnAsync(spawnable, spawn,
                 wood.Root.rotation, new Il2CppSystem.Nullable<Vector3>(Vector3.one), null, true,
                 new Il2CppSystem.Nullable<int>(), null, null, null);
-            MelonLoader.MelonCoroutines.Start(PlaceSplitOffcut(wood, plane, left, right, token, pending));
+            MelonLoader.MelonCoroutines.Start(new CutJob { wood = wood, workshop = this, plane = plane, left = left, rightSolid = right, token = token, pending = pending }.Run());
         }
         catch (Exception exception) { wood.Request = 0; MelonLoader.MelonLogger.Warning("Spawn offcut: " + exception); }
     }

@@ -220,7 +220,7 @@ internal sealed partial class Workshop
     private readonly System.Collections.Generic.Dictionary<Item, Assembly> groups = new();
     private readonly System.Collections.Generic.List<Item> held = new(4);
     private readonly System.Collections.Generic.List<Edge> edges = new();
-    private readonly System.Collections.Generic.Dictionary<Item, (NailSurface nail, Vector3 point, Vector3 normal)> releaseContacts = new();
+    private readonly System.Collections.Generic.Dictionary<Item, (NailSurface surface, Vector3 position, Vector3 normal)> releaseContacts = new();
     private readonly System.Collections.Generic.Dictionary<Item, Seam> seams = new();
     private readonly System.Collections.Generic.List<Item> emptySeams = new();
     private readonly System.Collections.Generic.Dictionary<(int, int), Edge> foamBonds = new();
@@ -340,7 +340,7 @@ internal sealed partial class Workshop
         }
     }
 
-    private sealed partial class an
+    private sealed partial class LoadJob
     {
         public Workshop dj;
         public int generation;
