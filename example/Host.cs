@@ -134,10 +134,10 @@ public sealed partial class Host
             trackerBox.size = size; trackerBox.isTrigger = true;
             return root;
         }
-        if (Catalog.IsMetal(kind)) return root;
         Transform probe = Child(root.transform, "Probe", new Vector3(size.x / 2, 0, 0));
         // The saw's blade stands across its thin axis; every other tool points its probe along x.
         probe.localRotation = Quaternion.LookRotation(Vector3.right, kind == Kind.Saw ? Vector3.forward : Vector3.up);
+        if (Catalog.IsMetal(kind)) return root;
         root.AddComponent<AudioSource>();
         Child(root.transform, "Chips", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
         Transform visual = root.transform.Find("Visual");
@@ -344,6 +344,7 @@ public sealed partial class Host
                 Hooking.OnLevelUnloaded?.Invoke();
                 foreach (Poolee p in numbered) if (p) Object.Destroy(p.gameObject);
                 Object.EndFrame();
+                numbers.Clear(); numbered.Clear();
                 if (a.Length > 1) SceneManager.ActiveSceneName = a[1];
                 output.WriteLine("level: " + SceneManager.GetActiveScene().name);
                 break;
