@@ -170,7 +170,7 @@ internal sealed class StockSolid : List<Vector3[]>
                 if (previousSign < 0f != sign < 0f)
                 {
                     Vector3 crossing = Vector3.Lerp(previous, corner, previousSign / (previousSign - sign));
-                    if (!seam.Contains(crossing)) seam.Add(crossing);
+                    if (!seam.Exists(p => p == crossing)) seam.Add(crossing);
                     if (trimmed.Count == 0 || trimmed[trimmed.Count - 1] != crossing) trimmed.Add(crossing);
                 }
                 // Corners on or behind the plane are kept, so a face lying wholly in front is
