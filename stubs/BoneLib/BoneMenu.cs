@@ -36,104 +36,63 @@ public sealed class FunctionElement : Element
     public void Press() => callback?.Invoke();
 }
 
-// In the value elements below, the constructor stores the start value directly, so creating
-// an element never runs its callback; only setting Value afterwards does.
-
-public sealed class BoolElement : Element
+// A value element stores its start value directly, so creating it never runs its callback; only
+// setting Value afterwards does.
+public abstract class ValueElement<T> : Element
 {
-    private readonly Action<bool> callback;
-    private bool value;
+    private readonly Action<T> callback;
+    private T value;
 
-    public bool Value
-    {
-        get => value;
-        set { this.value = value; callback?.Invoke(value); }
-    }
-
-    public override string ValueText => value.ToString(CultureInfo.InvariantCulture);
-
-    internal BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color)
+    private protected ValueElement(string name, Color color, T startValue, Action<T> callback) : base(name, color)
     {
         value = startValue;
         this.callback = callback;
     }
+
+    public T Value
+    {
+        get => value;
+        set { this.value = Limit(value); callback?.Invoke(this.value); }
+    }
+
+    private protected virtual T Limit(T candidate) => candidate;
+
+    public override string ValueText => value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString();
 }
 
-public sealed class IntElement : Element
+public sealed class BoolElement : ValueElement<bool>
 {
-    private readonly Action<int> callback;
-    private int value;
+    internal BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color, startValue, callback) { }
+}
 
+public sealed class IntElement : ValueElement<int>
+{
     public int Increment { get; }
     public int MinValue { get; }
     public int MaxValue { get; }
 
-    public int Value
-    {
-        get => value;
-        // Clamped by hand rather than Math.Clamp, which throws if a mod passes min > max.
-        set { this.value = Math.Max(MinValue, Math.Min(MaxValue, value)); callback?.Invoke(this.value); }
-    }
-
-    public override string ValueText => value.ToString(CultureInfo.InvariantCulture);
-
     internal IntElement(string name, Color color, int startValue, int increment, int minValue, int maxValue, Action<int> callback)
-        : base(name, color)
-    {
-        value = startValue;
-        Increment = increment;
-        MinValue = minValue;
-        MaxValue = maxValue;
-        this.callback = callback;
-    }
+        : base(name, color, startValue, callback) { Increment = increment; MinValue = minValue; MaxValue = maxValue; }
+
+    // Clamped by hand rather than Math.Clamp, which throws if a mod passes min > max.
+    private protected override int Limit(int candidate) => Math.Max(MinValue, Math.Min(MaxValue, candidate));
 }
 
-public sealed class FloatElement : Element
+public sealed class FloatElement : ValueElement<float>
 {
-    private readonly Action<float> callback;
-    private float value;
-
     public float Increment { get; }
     public float MinValue { get; }
     public float MaxValue { get; }
 
-    public float Value
-    {
-        get => value;
-        set { this.value = Math.Max(MinValue, Math.Min(MaxValue, value)); callback?.Invoke(this.value); }
-    }
-
-    public override string ValueText => value.ToString(CultureInfo.InvariantCulture);
-
     internal FloatElement(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
-        : base(name, color)
-    {
-        value = startValue;
-        Increment = increment;
-        MinValue = minValue;
-        MaxValue = maxValue;
-        this.callback = callback;
-    }
+        : base(name, color, startValue, callback) { Increment = increment; MinValue = minValue; MaxValue = maxValue; }
+
+    private protected override float Limit(float candidate) => Math.Max(MinValue, Math.Min(MaxValue, candidate));
 }
 
-public sealed class StringElement : Element
+public sealed class StringElement : ValueElement<string>
 {
-    private readonly Action<string> callback;
-    private string value;
-
-    public string Value
-    {
-        get => value;
-        set { this.value = value; callback?.Invoke(value); }
-    }
-
-    public override string ValueText => value;
-
-    internal StringElement(string name, Color color, string startValue, Action<string> callback) : base(name, color)
-    {
-        value = startValue;
-        this.callback = callback;
-    }
+    internal StringElement(string name, Color color, string startValue, Action<string> callback) : base(name, color, startValue, callback) { }
 }
 
 public sealed class Page
