@@ -204,7 +204,8 @@ public sealed partial class Host
             {
                 Vector3 before = moving.Held ? moving.Held.transform.position : Vector3.zero;
                 moving.transform.position += step;
-                if (turn != default) moving.transform.rotation = turn * moving.transform.rotation;
+                // Equals is exact: == compares by dot product, as in Unity, so nothing is == the zero default.
+                if (!turn.Equals(default)) moving.transform.rotation = turn * moving.transform.rotation;
                 moving.Carry();
                 foreach (Hand other in new[] { left, right })
                     if (other != moving && moving.AttachedReceiver && other.AttachedReceiver == moving.AttachedReceiver) other.transform.position += step;

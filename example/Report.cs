@@ -47,7 +47,12 @@ public sealed partial class Host
         // Objects the mod made outside any spawned object, such as the placement ghosts.
         foreach (Transform t in Object.FindObjectsOfType<Transform>())
             if (!t.parent && !own.Contains(t.gameObject) && !t.GetComponent<Poolee>())
+            {
                 output.WriteLine($"{t.name}: {Describe(t)}");
+                // A ghost's colour and pose are on its preview meshes.
+                foreach (Transform part in Below(t).Skip(1).Where(p => p.gameObject.activeInHierarchy && p.GetComponent<Renderer>()))
+                    output.WriteLine($"    {part.name} pos {P(part.position)} rot {Q(part.rotation)}: {Describe(part)}");
+            }
         foreach (Hand hand in new[] { left, right })
             output.WriteLine($"{hand.name}: {(hand.AttachedReceiver ? $"holds {Name(hand.AttachedReceiver)} by {hand.AttachedReceiver.name}" : "empty")} at {P(hand.transform.position)}");
         output.WriteLine($"player hits: {PlayerDamageReceiver.Hits}");
