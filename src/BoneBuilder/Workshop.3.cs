@@ -455,7 +455,7 @@ internal sealed partial class Workshop
     /// <summary>
     /// Tries every perpendicular pair from directions as (up, face) and keeps the allowed rotation
     /// closest to the current one. Floor needs an up with a vertical part, wall a horizontal up,
-    /// and post a horizontal side, so up or face is vertical. Pieces with any edge are refused.
+    /// and post a vertical side, the length standing upright. Pieces with any edge are refused.
     /// </summary>
     void AlignOnRelease(Item item)
     {
@@ -479,7 +479,7 @@ internal sealed partial class Workshop
                 var side = Vector3.Cross(up, face);
                 if (alignment == Alignment.Floor && up.y == 0 ||
                     alignment == Alignment.Wall && up.y != 0 ||
-                    alignment == Alignment.Post && side.y != 0) continue;
+                    alignment == Alignment.Post && side.y == 0) continue;
                 var target = Quaternion.LookRotation(face, up);
                 var angle = Quaternion.Angle(current, target);
                 if (angle >= bestAngle) continue;
