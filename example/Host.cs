@@ -138,7 +138,8 @@ public sealed partial class Host
         // The saw's blade stands across its thin axis; every other tool points its probe along x.
         probe.localRotation = Quaternion.LookRotation(Vector3.right, kind == Kind.Saw ? Vector3.forward : Vector3.up);
         if (Catalog.IsMetal(kind)) return root;
-        root.AddComponent<AudioSource>();
+        // A tool sounds with its own clip, as the game's tool prefabs do.
+        root.AddComponent<AudioSource>().clip = AudioClip.Create(kind + " sound", 4800, 1, 24000, false);
         Child(root.transform, "Chips", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
         Transform visual = root.transform.Find("Visual");
         string[] parts = kind switch
@@ -204,7 +205,8 @@ public sealed partial class Host
             {
                 Vector3 before = moving.Held ? moving.Held.transform.position : Vector3.zero;
                 moving.transform.position += step;
-                if (turn != default) moving.transform.rotation = turn * moving.transform.rotation;
+                // Exact test: the approximate == never finds the zero quaternion equal to itself.
+                if (!turn.Equals(default(Quaternion))) moving.transform.rotation = turn * moving.transform.rotation;
                 moving.Carry();
                 foreach (Hand other in new[] { left, right })
                     if (other != moving && moving.AttachedReceiver && other.AttachedReceiver == moving.AttachedReceiver) other.transform.position += step;

@@ -54,7 +54,8 @@ public class Object : Il2CppSystem.Object
     {
         GameObject g => (T)(Object)g.CloneTree(),
         Component c => (T)(Object)c.gameObject.CloneTree().components[c.gameObject.components.IndexOf(c)],
-        _ => (T)original.CloneObject(),
+        // A copied asset is named as Unity names any copy.
+        _ => (T)original.CloneObject(original.name + "(Clone)"),
     };
     public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
@@ -62,7 +63,7 @@ public class Object : Il2CppSystem.Object
         (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetParent(parent, false);
         return copy;
     }
-    internal Object CloneObject() { Object copy = (Object)MemberwiseClone(); copy.Track(); return copy; }
+    internal Object CloneObject(string copyName = null) { Object copy = (Object)MemberwiseClone(); copy.Track(); if (copyName != null) copy.ownName = copyName; return copy; }
 }
 
 public class ScriptableObject : Object { }
