@@ -138,7 +138,8 @@ public sealed partial class Host
         // The saw's blade stands across its thin axis; every other tool points its probe along x.
         probe.localRotation = Quaternion.LookRotation(Vector3.right, kind == Kind.Saw ? Vector3.forward : Vector3.up);
         if (Catalog.IsMetal(kind)) return root;
-        root.AddComponent<AudioSource>();
+        // A tool sounds with its own clip, as the game's tool prefabs do.
+        root.AddComponent<AudioSource>().clip = AudioClip.Create(kind + " sound", 4800, 1, 24000, false);
         Child(root.transform, "Chips", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
         Transform visual = root.transform.Find("Visual");
         string[] parts = kind switch
