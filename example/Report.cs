@@ -72,7 +72,7 @@ public sealed partial class Host
             {
                 case BoxCollider b: parts.Add($"box {P(b.size)} at {P(b.center)}{(b.enabled ? "" : " off")}{(b.isTrigger ? " trigger" : "")}"); break;
                 case MeshCollider m: parts.Add($"hull {(m.sharedMesh ? P(m.sharedMesh.bounds.size) : "-")}{(m.enabled ? "" : " off")}"); break;
-                case MeshFilter f when f.sharedMesh && f.sharedMesh.name != "Cube": parts.Add($"mesh {P(f.sharedMesh.bounds.size)} {f.sharedMesh.vertexCount} vertices"); break;
+                case MeshFilter f when f.sharedMesh && f.sharedMesh.name != "Cube": parts.Add($"mesh {P(f.sharedMesh.bounds.size)} {f.sharedMesh.vertexCount} vertices{Tints(f.sharedMesh)}"); break;
                 case LineRenderer l: parts.Add($"line {string.Join(" ", Enumerable.Range(0, l.positionCount).Select(i => P(l.GetPosition(i))))} {Colour(l)}{(l.enabled ? "" : " off")}"); break;
                 case Renderer r: parts.Add($"{Colour(r)}{(r.enabled ? "" : " hidden")}{Painted(r)}"); break;
                 case TextMesh m: parts.Add($"label \"{m.text}\""); break;
@@ -92,6 +92,9 @@ public sealed partial class Host
         Color c = r.PropertyBlock != null && r.PropertyBlock.Colors.Count > 0 ? r.PropertyBlock.Colors.Values.First() : r.sharedMaterial.color;
         return C(c);
     }
+
+    // Vertex colours, such as foam beads' (each bead's rings shaded darker toward its base).
+    private static string Tints(Mesh m) => m.colors.Length > 0 ? " colours " + string.Join(" ", m.colors.Distinct().Select(C)) : "";
 
     private static string Painted(Renderer r) => r.sharedMaterial && r.sharedMaterial.mainTexture is Texture2D texture
         ? $" painted {texture.GetPixels32().Count(p => p.a > 0)} of {texture.width * texture.height} pixels" : "";
