@@ -204,7 +204,8 @@ public sealed partial class Host
             {
                 Vector3 before = moving.Held ? moving.Held.transform.position : Vector3.zero;
                 moving.transform.position += step;
-                if (turn != default) moving.transform.rotation = turn * moving.transform.rotation;
+                // Exact: the approximate == takes the zero quaternion of a plain move as unequal.
+                if (!turn.Equals(default(Quaternion))) moving.transform.rotation = turn * moving.transform.rotation;
                 moving.Carry();
                 foreach (Hand other in new[] { left, right })
                     if (other != moving && moving.AttachedReceiver && other.AttachedReceiver == moving.AttachedReceiver) other.transform.position += step;
@@ -359,6 +360,9 @@ public sealed partial class Host
         int eq = text.IndexOf('=');
         string path = (eq >= 0 ? text.Substring(0, eq) : text).Trim();
         int slash = path.LastIndexOf('/');
+        // An element name may hold a slash ("Name / rename"): take the first split naming an element.
+        for (int s = path.IndexOf('/'); s >= 0; s = path.IndexOf('/', s + 1))
+            if (Page.Root.Find(path.Substring(0, s))?.Elements.Exists(e => e.ElementName == path.Substring(s + 1)) == true) { slash = s; break; }
         Page page = Page.Root.Find(path.Substring(0, Math.Max(slash, 0))) ?? throw new ArgumentException("no page " + path);
         string name = path.Substring(slash + 1);
         Element element = page.Elements.FirstOrDefault(e => e.ElementName == name) ?? throw new ArgumentException("no element " + path);
