@@ -361,6 +361,9 @@ public sealed partial class Host
         int eq = text.IndexOf('=');
         string path = (eq >= 0 ? text.Substring(0, eq) : text).Trim();
         int slash = path.LastIndexOf('/');
+        // An element name may hold a slash ("Name / rename"): take the first split naming an element.
+        for (int s = path.IndexOf('/'); s >= 0; s = path.IndexOf('/', s + 1))
+            if (Page.Root.Find(path.Substring(0, s))?.Elements.Exists(e => e.ElementName == path.Substring(s + 1)) == true) { slash = s; break; }
         Page page = Page.Root.Find(path.Substring(0, Math.Max(slash, 0))) ?? throw new ArgumentException("no page " + path);
         string name = path.Substring(slash + 1);
         Element element = page.Elements.FirstOrDefault(e => e.ElementName == name) ?? throw new ArgumentException("no element " + path);
