@@ -47,6 +47,7 @@ public sealed partial class Host
     public Host(string dataFolder, TextWriter output)
     {
         this.output = output;
+        MelonLogger.Out = output;
         Directory.CreateDirectory(dataFolder);
         Application.persistentDataPath = Path.GetFullPath(dataFolder);
         MelonPreferences.FilePath = Path.Combine(Application.persistentDataPath, "MelonPreferences.cfg");
@@ -204,7 +205,7 @@ public sealed partial class Host
             {
                 Vector3 before = moving.Held ? moving.Held.transform.position : Vector3.zero;
                 moving.transform.position += step;
-                if (turn != default) moving.transform.rotation = turn * moving.transform.rotation;
+                if (!turn.Equals(default(Quaternion))) moving.transform.rotation = turn * moving.transform.rotation;
                 moving.Carry();
                 foreach (Hand other in new[] { left, right })
                     if (other != moving && moving.AttachedReceiver && other.AttachedReceiver == moving.AttachedReceiver) other.transform.position += step;

@@ -2,7 +2,7 @@
 // It provides the mod base classes (lifecycle hooks with empty bodies), a console logger, a
 // coroutine runner the host advances with Step(), and TOML-backed preferences (via Tomlet)
 // that load and save a single MelonPreferences.cfg file.
-// Host handles (not part of the real API): MelonCoroutines.Step/Clear, MelonPreferences.FilePath/Reset.
+// Host handles (not part of the real API): MelonLogger.Out, MelonCoroutines.Step/Clear, MelonPreferences.FilePath/Reset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,10 +27,12 @@ public abstract class MelonMod : MelonBase
 
 public static class MelonLogger
 {
+    // Host handle: where the lines go (the console when unset), so a host's own output shows them.
+    public static TextWriter Out;
     // One line per call, tagged with the mod name as the loader's console would show it.
-    public static void Msg(string text) => Console.Out.WriteLine("[BoneBuilder] " + text);
-    public static void Warning(string text) => Console.Out.WriteLine("[BoneBuilder] [Warning] " + text);
-    public static void Error(string text) => Console.Out.WriteLine("[BoneBuilder] [Error] " + text);
+    public static void Msg(string text) => (Out ?? Console.Out).WriteLine("[BoneBuilder] " + text);
+    public static void Warning(string text) => (Out ?? Console.Out).WriteLine("[BoneBuilder] [Warning] " + text);
+    public static void Error(string text) => (Out ?? Console.Out).WriteLine("[BoneBuilder] [Error] " + text);
 }
 
 public static class MelonCoroutines
