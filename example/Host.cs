@@ -47,6 +47,7 @@ public sealed partial class Host
     public Host(string dataFolder, TextWriter output)
     {
         this.output = output;
+        MelonLogger.Out = output;
         Directory.CreateDirectory(dataFolder);
         Application.persistentDataPath = Path.GetFullPath(dataFolder);
         MelonPreferences.FilePath = Path.Combine(Application.persistentDataPath, "MelonPreferences.cfg");

@@ -54,21 +54,13 @@ public sealed class PlayerJobTests
     [Fact]
     public void J20_PlainSettingsChangeWhatTheirReadersDo()
     {
-        TextWriter console = Console.Out;
-        StringWriter logged = new();
-        Console.SetOut(logged);
-        string shown;
-        try
-        {
-            shown = host.Play("menu BoneBuilder/Advanced/Diagnostics = 1\nmenu BoneBuilder/Tools/Sawdust per stroke = 5\nmenu BoneBuilder/Tools/Tool sounds = 0\n"
-                + "menu BoneBuilder/Advanced/More solver iterations = 1\nspawn Plank 0 0.0175 0\nspawn Saw 0.05 0.6 0 0 0 -90\ngrab right 2\nmove right 0 0.03 0 3\nshow 2\n"
-                + "trigger right 1\nmove right 0 0.01 0 2\nscene\nmenu BoneBuilder/Tools/Center snap (blue) = 0\nmove right 0 0.01 0 2\nscene\n"
-                + "release right\ntrigger right 0\nmenu BoneBuilder/Tools/Tool sounds = 1\nspawn NailGun 0.3 0.636 0 0 0 -90\ngrab right 3\ntrigger right 1\nwait 2\nscene\nmenus BoneBuilder/Help & controls\n"
-                + "menu BoneBuilder/Advanced/Diagnostics = 0\nmenu BoneBuilder/Tools/Sawdust per stroke = 2\n"
-                + "menu BoneBuilder/Advanced/More solver iterations = 0\nmenu BoneBuilder/Tools/Center snap (blue) = 1\n");
-        }
-        finally { Console.SetOut(console); }
-        Assert.Contains("Spawn Workshop.BoneBuilder.Spawnable.Saw", logged.ToString());
+        string shown = host.Play("menu BoneBuilder/Advanced/Diagnostics = 1\nmenu BoneBuilder/Tools/Sawdust per stroke = 5\nmenu BoneBuilder/Tools/Tool sounds = 0\n"
+            + "menu BoneBuilder/Advanced/More solver iterations = 1\nspawn Plank 0 0.0175 0\nspawn Saw 0.05 0.6 0 0 0 -90\ngrab right 2\nmove right 0 0.03 0 3\nshow 2\n"
+            + "trigger right 1\nmove right 0 0.01 0 2\nscene\nmenu BoneBuilder/Tools/Center snap (blue) = 0\nmove right 0 0.01 0 2\nscene\n"
+            + "release right\ntrigger right 0\nmenu BoneBuilder/Tools/Tool sounds = 1\nspawn NailGun 0.3 0.636 0 0 0 -90\ngrab right 3\ntrigger right 1\nwait 2\nscene\nmenus BoneBuilder/Help & controls\n"
+            + "menu BoneBuilder/Advanced/Diagnostics = 0\nmenu BoneBuilder/Tools/Sawdust per stroke = 2\n"
+            + "menu BoneBuilder/Advanced/More solver iterations = 0\nmenu BoneBuilder/Tools/Center snap (blue) = 1\n");
+        Assert.Contains("Spawn Workshop.BoneBuilder.Spawnable.Saw", shown);
         string[] scenes = shown.Split("level Workshop");
         Assert.Contains("dust 5", scenes[0]);
         Assert.DoesNotContain("sound x", scenes[0]);
