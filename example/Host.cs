@@ -115,6 +115,9 @@ public sealed partial class Host
         GameObject root = Body(kind.ToString(), size, Catalog.IsWood(kind) ? 500 * size.x * size.y * size.z : Catalog.IsMetal(kind) ? 2f : 1f);
         Child(root.transform, "Visual", Vector3.zero).localScale = size;
         Cube(root.transform.Find("Visual").gameObject);
+        // A seated nail is a copy of its visual, read in metres along z (Fastener): so unit scale.
+        float nail = kind == Kind.LongNail ? 2 : 1;
+        if (Catalog.IsNail(kind)) root.transform.Find("Visual").localScale = new Vector3(1, 1, nail);
         foreach (string grip in new[] { "GripLeft", "GripRight" })
         {
             Transform g = Child(root.transform, grip, new Vector3(grip == "GripLeft" ? -0.26f : 0.26f, 0, 0) * size.x);
@@ -137,6 +140,8 @@ public sealed partial class Host
         Transform probe = Child(root.transform, "Probe", new Vector3(size.x / 2, 0, 0));
         // The saw's blade stands across its thin axis; every other tool points its probe along x.
         probe.localRotation = Quaternion.LookRotation(Vector3.right, kind == Kind.Saw ? Vector3.forward : Vector3.up);
+        // A nail's probe is its tip, the visual's z end (0.061 in NailGeometry), pointing along z.
+        if (Catalog.IsNail(kind)) { probe.localPosition = new Vector3(0, 0, 0.061f * nail); probe.localRotation = Quaternion.identity; }
         if (Catalog.IsMetal(kind)) return root;
         root.AddComponent<AudioSource>();
         Child(root.transform, "Chips", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
@@ -204,7 +209,8 @@ public sealed partial class Host
             {
                 Vector3 before = moving.Held ? moving.Held.transform.position : Vector3.zero;
                 moving.transform.position += step;
-                if (turn != default) moving.transform.rotation = turn * moving.transform.rotation;
+                // Exact test: Quaternion != is approximate, and no turn (all zero) is never "equal" to itself.
+                if (!turn.Equals(default(Quaternion))) moving.transform.rotation = turn * moving.transform.rotation;
                 moving.Carry();
                 foreach (Hand other in new[] { left, right })
                     if (other != moving && moving.AttachedReceiver && other.AttachedReceiver == moving.AttachedReceiver) other.transform.position += step;
