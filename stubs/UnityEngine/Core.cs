@@ -87,13 +87,13 @@ public sealed class GameObject : Object
     public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
     public Il2CppArrayBase<T> GetComponents<T>() => new Il2CppReferenceArray<T>(components.Where(c => c).OfType<T>().ToArray());
 
-    /// <summary>A unit cube or cylinder (two high) with a mesh, a renderer and a box collider.</summary>
+    /// <summary>A unit cube or cylinder (two high) with a mesh, a renderer with the default material and a box collider.</summary>
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         GameObject g = new(type.ToString());
         Vector3 size = type == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one;
         g.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };
-        g.AddComponent<MeshRenderer>();
+        g.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         g.AddComponent<BoxCollider>().size = size;
         return g;
     }
