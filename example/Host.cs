@@ -36,7 +36,7 @@ public sealed partial class Host
     private readonly Dictionary<Poolee, int> numbers = new();
     private readonly List<Poolee> numbered = new();
     private readonly HashSet<GameObject> own = new();
-    private readonly Dictionary<string, GameObject> prefabs = new();
+    private readonly HashSet<string> crates = new();
     private Hand left, right;
     private readonly List<InventorySlotReceiver> slots = new();
     public bool Stopped { get; private set; }
@@ -114,18 +114,15 @@ public sealed partial class Host
     {
         Vector3 size = new(Catalog.Length(kind), Catalog.Height(kind), Catalog.Width(kind));
         GameObject root = Body(kind.ToString(), size, Catalog.IsWood(kind) ? 500 * size.x * size.y * size.z : Catalog.IsMetal(kind) ? 2f : 1f);
-        Child(root.transform, "Visual", Vector3.zero).localScale = size;
-        Cube(root.transform.Find("Visual").gameObject);
         // A seated nail is a copy of its visual, read in metres along z (Fastener): so unit scale.
         float nail = kind == Kind.LongNail ? 2 : 1;
-        if (Catalog.IsNail(kind)) root.transform.Find("Visual").localScale = new Vector3(1, 1, nail);
+        Transform visual = Child(root.transform, "Visual", Vector3.zero);
+        visual.localScale = Catalog.IsNail(kind) ? new Vector3(1, 1, nail) : size;
+        Cube(visual.gameObject);
         foreach (string grip in new[] { "GripLeft", "GripRight" })
         {
-            Transform g = Child(root.transform, grip, new Vector3(grip == "GripLeft" ? -0.26f : 0.26f, 0, 0) * size.x);
-            g.gameObject.AddComponent<Grip>();
-            BoxCollider gripBox = g.gameObject.AddComponent<BoxCollider>();
+            BoxCollider gripBox = AddGrip(root, grip, new Vector3(grip == "GripLeft" ? -0.26f : 0.26f, 0, 0) * size.x).AddComponent<BoxCollider>();
             gripBox.isTrigger = true; gripBox.size = Vector3.one * 0.04f;
-            root.GetComponent<InteractableHost>()._grips.Add(g.GetComponent<Grip>());
         }
         if (Catalog.IsWood(kind))
         {
@@ -147,7 +144,6 @@ public sealed partial class Host
         // A tool sounds with its own clip, as the game's tool prefabs do.
         root.AddComponent<AudioSource>().clip = AudioClip.Create(kind + " sound", 4800, 1, 24000, false);
         Child(root.transform, "Chips", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
-        Transform visual = root.transform.Find("Visual");
         string[] parts = kind switch
         {
             Kind.NailGun => new[] { "Grip", "Housing", "ContactTip" },
@@ -178,6 +174,13 @@ public sealed partial class Host
         return root;
     }
 
+    private static GameObject AddGrip(GameObject root, string name, Vector3 position)
+    {
+        GameObject g = Child(root.transform, name, position).gameObject;
+        root.GetComponent<InteractableHost>()._grips.Add(g.AddComponent<Grip>());
+        return g;
+    }
+
     private static Transform Child(Transform parent, string name, Vector3 position)
     {
         GameObject g = new(name) { layer = parent.gameObject.layer };
@@ -194,7 +197,7 @@ public sealed partial class Host
 
     private void Crate(string barcode, GameObject prefab)
     {
-        prefabs[barcode] = prefab;
+        crates.Add(barcode);
         AssetSpawner.RegisterCrate(barcode, prefab);
     }
 
@@ -248,12 +251,10 @@ public sealed partial class Host
     private int Spawn(string crate, Vector3 position, Quaternion rotation)
     {
         string barcode = Enum.TryParse(crate, out Kind kind) && crate == kind.ToString() ? Catalog.Prefix + kind : crate;
-        if (!prefabs.ContainsKey(barcode))
+        if (!crates.Contains(barcode))
         {
             GameObject plain = Body("Plain", new Vector3(0.2f, 0.2f, 0.2f), 2f);
-            Transform g = Child(plain.transform, "Grip", Vector3.zero);
-            g.gameObject.AddComponent<Grip>();
-            plain.GetComponent<InteractableHost>()._grips.Add(g.GetComponent<Grip>());
+            AddGrip(plain, "Grip", Vector3.zero);
             Crate(barcode, plain);
         }
         HelperMethods.SpawnCrate(barcode, position, rotation, Vector3.one, true, null, null);

@@ -3,7 +3,7 @@
 // it (Page.Root, Find, Elements, ValueText) and acts on it like a player would: Press() a
 // function, or set an element's Value, which runs the element's callback.
 // Host handles (not part of the real API): FunctionElement.Press, Element.ValueText,
-// Page.Find, Page.ResetRoot.
+// Page.Find.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -161,9 +161,6 @@ public sealed class Page
         }
         return page;
     }
-
-    /// <summary>Host handle: starts over with a new, empty Root (for example between tests).</summary>
-    public static void ResetRoot() => Root = NewRoot();
 
     // Built from the constructor rather than Color.white, so this file needs only that much of Color.
     private static Page NewRoot() => new("Root", new Color(1f, 1f, 1f, 1f), null);

@@ -42,9 +42,7 @@ namespace Il2CppSLZ.Marrow
             if (!grip || AttachedReceiver) return;
             AttachedReceiver = grip;
             grip.attachedHands.Add(this);
-            Transform held = Held.transform;
-            HeldPosition = Quaternion.Inverse(transform.rotation) * (held.position - transform.position);
-            HeldRotation = Quaternion.Inverse(transform.rotation) * held.rotation;
+            KeepHeld();
             BoneLib.Hooking.OnGripAttached?.Invoke(grip, this);
         }
 
@@ -60,6 +58,14 @@ namespace Il2CppSLZ.Marrow
 
         /// <summary>The body the hand carries: the held grip's rigidbody, or the grip's own object.</summary>
         public Component Held => AttachedReceiver ? (Component)AttachedReceiver.GetComponentInParent<Rigidbody>() ?? AttachedReceiver.transform : null;
+
+        // Records the held body's pose in the hand's frame as it stands now.
+        internal void KeepHeld()
+        {
+            Transform held = Held.transform;
+            HeldPosition = Quaternion.Inverse(transform.rotation) * (held.position - transform.position);
+            HeldRotation = Quaternion.Inverse(transform.rotation) * held.rotation;
+        }
 
         /// <summary>Host handle: puts the held body where the hand holds it.</summary>
         public void Carry()
@@ -86,21 +92,17 @@ namespace Il2CppSLZ.Marrow
         public InteractionOptions gripOptions;
         public Interaction.MarrowEntity _marrowEntity;
         public Transform targetTransform;
-        /// <summary>The poses handed to each hand and the world targets set, for the host to show.</summary>
-        public readonly Dictionary<Hand, HandPose> HandPoses = new();
-        public int JointUpdates;
         public bool HasAttachedHands() => attachedHands.Count > 0;
         public Hand GetHand() => attachedHands.Count > 0 ? attachedHands[0] : null;
-        public void SetHandPose(Hand hand, HandPose pose) => HandPoses[hand] = pose;
+        public void SetHandPose(Hand hand, HandPose pose) => hand.Animator.SetHandPose(pose, 0f);
         public void SetTargetInWorld(Hand hand, Vector3 position, Quaternion rotation)
         {
             // The hand now meets the grip at that target: keep the body where it is relative to it.
-            Transform held = hand.Held.transform;
-            hand.HeldPosition = Quaternion.Inverse(rotation) * (held.position - position);
-            hand.HeldRotation = Quaternion.Inverse(rotation) * held.rotation;
             hand.transform.SetPositionAndRotation(position, rotation);
+            hand.KeepHeld();
         }
-        public void UpdateJointConfiguration(Hand hand) => JointUpdates++;
+        // There is no hand joint to rebuild: the host carries the held body itself.
+        public void UpdateJointConfiguration(Hand hand) { }
         public void ForceDetach() { foreach (Hand hand in attachedHands.ToArray()) hand.DetachObject(); }
     }
 

@@ -54,7 +54,6 @@ namespace Il2CppSLZ.Marrow.Pool
     {
         private static readonly Dictionary<string, SpawnableCrate> crates = new();
         private static readonly List<(Spawnable what, Vector3 position, Quaternion rotation, Vector3 scale, int frame, UniTaskSource<Poolee> done)> pending = new();
-        public static readonly List<string> Registered = new();
 
         /// <summary>Host handle: the crate that a barcode spawns.</summary>
         public static SpawnableCrate RegisterCrate(string barcode, GameObject prefab)
@@ -62,7 +61,8 @@ namespace Il2CppSLZ.Marrow.Pool
             prefab.SetActive(false);
             return crates[barcode] = new SpawnableCrate { name = barcode, Barcode = new Barcode { ID = barcode }, Prefab = prefab };
         }
-        public static void Register(Spawnable spawnable) => Registered.Add(spawnable.crateRef.Barcode.ID);
+        // Crates are known by their barcode from RegisterCrate, so a spawnable needs no registering.
+        public static void Register(Spawnable spawnable) { }
 
         public static UniTask<Poolee> SpawnAsync(Spawnable spawnable, Vector3 position, Quaternion rotation, Il2CppSystem.Nullable<Vector3> scale,
             object group, bool ignorePolicy, Il2CppSystem.Nullable<int> layer, object spawnAction, object despawnAction, object other)
@@ -91,7 +91,5 @@ namespace Il2CppSLZ.Marrow.Pool
                 spawn.done.SetResult(poolee);
             }
         }
-        /// <summary>Host handle: drops spawns not yet built.</summary>
-        public static void Clear() => pending.Clear();
     }
 }

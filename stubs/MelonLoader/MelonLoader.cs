@@ -2,7 +2,7 @@
 // It provides the mod base classes (lifecycle hooks with empty bodies), a console logger, a
 // coroutine runner the host advances with Step(), and TOML-backed preferences (via Tomlet)
 // that load and save a single MelonPreferences.cfg file.
-// Host handles (not part of the real API): MelonLogger.Out, MelonCoroutines.Step/Clear, MelonPreferences.FilePath/Reset.
+// Host handles (not part of the real API): MelonLogger.Out, MelonCoroutines.Step, MelonPreferences.FilePath.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,9 +76,6 @@ public static class MelonCoroutines
         }
     }
 
-    /// <summary>Host handle for tests: drops every running routine.</summary>
-    public static void Clear() => running.Clear();
-
     // Returns true once the outermost enumerator has ended.
     private static bool Advance(Routine routine)
     {
@@ -109,9 +106,6 @@ public static class MelonPreferences
         categories.Add(identifier, category);
         return category;
     }
-
-    /// <summary>Host handle: forgets loaded categories, as if the game had restarted.</summary>
-    public static void Reset() => categories.Clear();
 
     // Null when there is no file yet; a broken file is reported and treated as empty.
     internal static TomlDocument ReadDocument()

@@ -71,9 +71,6 @@ public partial class Collider
 
 public static class Physics
 {
-    // Kept only as a record: with no dynamics nothing acts on ignored pairs. Both orders are stored.
-    internal static readonly HashSet<(Collider, Collider)> ignoredPairs = new();
-
     public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius,
         int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         new(new List<Collider>(InSphere(position, radius, layerMask, queryTriggerInteraction)).ToArray());
@@ -108,11 +105,8 @@ public static class Physics
         return true;
     }
 
-    public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-    {
-        if (ignore) { ignoredPairs.Add((collider1, collider2)); ignoredPairs.Add((collider2, collider1)); }
-        else { ignoredPairs.Remove((collider1, collider2)); ignoredPairs.Remove((collider2, collider1)); }
-    }
+    // With no dynamics nothing collides, so there is nothing to ignore.
+    public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
     public static void SyncTransforms() { }
 
