@@ -32,8 +32,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
 
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
 
     public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
     public override bool Equals(object obj) => obj is Vector2 o && Equals(o);
@@ -46,21 +44,6 @@ public struct Vector3 : IEquatable<Vector3>
     public float x, y, z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector3 index");
-            }
-        }
-    }
 
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
@@ -91,13 +74,6 @@ public struct Vector3 : IEquatable<Vector3>
     }
 
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
-
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float denom = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (denom < 1e-15f) return 0f;
-        return MathF.Acos(Mathf.Clamp(Dot(from, to) / denom, -1f, 1f)) * Mathf.Rad2Deg;
-    }
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -258,10 +234,7 @@ public struct Color : IEquatable<Color>
     public static Color red => new(1f, 0f, 0f, 1f);
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f); // Unity's yellow is not pure (1,1,0)
-    public static Color magenta => new(1f, 0f, 1f, 1f);
 
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
 
     public static bool operator ==(Color x, Color y) => x.Equals(y);
