@@ -48,11 +48,19 @@ public sealed class NailJobTests
     public void J5_ClawPullsTheNailAndTheAssemblyComesApart()
     {
         string[] s = Scenes(host.Play(Crossed + "spawn NailGun 0 1.67 0 0 0 -90\ngrab right 3\nwait 1\ntrigger right 1\nwait 1\nrelease right\n"
-            + "spawn Hammer -0.106 1.071 0.085 0 0 -90\ngrab left 4\nwait 1\nscene\nmove left 0 0.02 0 1\nwait 2\nscene\n"));
+            + "spawn Hammer -0.106 1.071 0.085 0 0 -90\ngrab left 4\nwait 1\nscene\nmove left 0 0.02 0 1\nwait 2\nscene\n"
+            + "release left\nspawn Plank 2 0.0175 0\nspawn NailGun 2 0.635 0 0 0 -90\ngrab right 7\nwait 1\ntrigger right 1\nwait 1\nrelease right\nscene\n"
+            + "spawn Hammer 1.894 0.036 0.085 0 0 -90\ngrab left 8\nwait 1\nmove left 0 0.02 0 1\nwait 2\nshow 6\n"));
         Assert.Contains("kinematic True parent #2", s[1]);
         Assert.DoesNotContain("Installed nail", s[2]);
         Assert.Contains("mass 3.78 kinematic False parent -", s[2].Split('\n')[1]);
         Assert.Contains("#5 Workshop.BoneBuilder.Spawnable.Nail pos (0, 1.15, 0)", s[2]);
+        // The floor nail's pull frees the plank: no world joint, distant grab back on.
+        string[] floor = s[3].Split("spawned 8");
+        Assert.Contains("ConfigurableJoint to world", floor[0]);
+        Assert.DoesNotContain("ConfigurableJoint", floor[1]);
+        Assert.Contains("pull on", floor[1]);
+        Assert.DoesNotContain("pull off", floor[1]);
     }
 
     [Fact]

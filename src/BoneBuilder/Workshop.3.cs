@@ -113,13 +113,14 @@ internal sealed partial class Workshop
     void RemoveNail(int i)
     {
         var nail = nails[i];
-        // Walks backwards so RemoveAt does not skip the next entry; each owned edge is
-        // disconnected first so its joint and solver settings are undone.
+        // Walks backwards so RemoveAt does not skip the next entry; each owned edge is taken out
+        // first, then disconnected, so its joint and solver settings are undone without it.
         for (var edge = edges.Count - 1; edge >= 0; edge--)
             if (edges[edge].Owner == nail)
             {
-                Disconnect(edges[edge]);
+                var owned = edges[edge];
                 edges.RemoveAt(edge);
+                Disconnect(owned);
             }
         if (nail.TrimmedMesh) Object.Destroy(nail.TrimmedMesh);
         if (nail.Face) Object.Destroy(nail.Face.gameObject);

@@ -360,7 +360,7 @@ internal sealed partial class Workshop
         TickFoam();
         if (Time.unscaledTime >= nextSweep)
         {
-            // Edges with a dead end are disconnected and removed. Linked edges that lost a stock
+            // Edges with a dead end are removed, then disconnected. Linked edges that lost a stock
             // and have no joint are disconnected but kept, and RestoreEdges then runs over what is
             // left.
             for (int i = edges.Count - 1; i >= 0; i--)
@@ -368,8 +368,8 @@ internal sealed partial class Workshop
                 Edge edge = edges[i];
                 if (!edge.A.Live || !edge.B.Live)
                 {
-                    Disconnect(edge);
                     edges.RemoveAt(i);
+                    Disconnect(edge);
                 }
                 else if (edge.Linked && (edge.A.Stock == null || edge.B.Stock == null) && !edge.Joint)
                     Disconnect(edge);
@@ -584,8 +584,9 @@ internal sealed partial class Workshop
         for (int i = edges.Count - 1; i >= 0; i--)
             if (edges[i].B.BelongsTo(pool) || edges[i].A.BelongsTo(pool))
             {
-                Disconnect(edges[i]);
+                var dropped = edges[i];
                 edges.RemoveAt(i);
+                Disconnect(dropped);
             }
         RestoreEdges();
         // Unregistered pools stop here, after their connections are removed.
