@@ -345,6 +345,8 @@ public sealed partial class Host
                 output.WriteLine($"player hits: {PlayerDamageReceiver.Hits}");
                 break;
             }
+            // The game destroys the object; like every Destroy it takes effect at the frame's end.
+            case "destroy": Object.Destroy(Numbered(a[1]).gameObject); break;
             case "scene": Scene(); break;
             case "show": Show(Numbered(a[1]).transform, 0); break;
             case "unload":

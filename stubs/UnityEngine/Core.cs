@@ -170,8 +170,8 @@ public class Component : Object
         foreach (T c in t.gameObject.components.Where(c => c).OfType<T>()) yield return c;
         foreach (Transform child in t.children.ToArray()) foreach (T c in Below<T>(child, includeInactive)) yield return c;
     }
-    internal override void DestroyNow() { base.DestroyNow(); owner?.components.Remove(this); OnDestroyed(); }
-    /// <summary>Where the game's own OnDestroy handling runs.</summary>
+    internal override void DestroyNow() { OnDestroyed(); base.DestroyNow(); owner?.components.Remove(this); }
+    /// <summary>Where the game's own OnDestroy handling runs, while the component is still alive.</summary>
     protected virtual void OnDestroyed() { }
 }
 
