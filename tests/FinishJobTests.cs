@@ -25,6 +25,7 @@ public sealed class FinishJobTests
             "grab right 3", "trigger right 1", "wait 2", "trigger right 0", "show 3",
             Finishing + "Brush width (mm) = 20", "move right -0.077 0 -1 1", "trigger right 1", "wait 1", "move right 0.08 0 0 4", "trigger right 0", "scene",
             Finishing + "Detail brush eraser = 1", "trigger right 1", "wait 1", "move right -0.04 0 0 2", "trigger right 0", Finishing + "Detail brush eraser = 0", "scene",
+            "trigger right 1", "wait 1", "move right 0.4 0 0 1", "move right 0.08 0 0 4", "trigger right 0", "scene",
             "grab left 4", "move left 0 0 -0.44 1", "trigger left 1", "wait 1", "move left 0.1 0 0 5", "trigger left 0", "scene",
             Finishing + "Roller paints whole object = 1", "trigger left 1", "wait 2", "trigger left 0", Finishing + "Roller paints whole object = 0", "scene",
             Finishing + "Red = 10", Finishing + "Green = 20", Finishing + "Blue = 200", Finishing + "Load RGB into held tools", "show 3", "show 4",
@@ -33,10 +34,11 @@ public sealed class FinishJobTests
         Assert.Contains("WorkingEnd local (0.5, 0, 0) (0, 0, 0, 1) scale (0.1, 0.1, 0.1) rgba(0, 1, 0, 1)", scenes[0]);
         Assert.Contains("painted 308 of 34632 pixels", scenes[1]);
         Assert.Contains("painted 192 of 34632 pixels", scenes[2]);
-        Assert.Contains("painted 436 of 6734 pixels", scenes[3]);
-        Assert.Equal(6, Regex.Matches(scenes[4], @"painted (\d+) of \1 pixels").Count);
-        Assert.Equal(2, Regex.Matches(scenes[4], @"WorkingEnd .* rgba\(0.039, 0.078, 0.784, 1\)").Count);
-        Assert.DoesNotContain("Painted face", scenes[5]);
+        Assert.Contains("painted 422 of 34632 pixels", scenes[3]);
+        Assert.Contains("painted 436 of 6734 pixels", scenes[4]);
+        Assert.Equal(6, Regex.Matches(scenes[5], @"painted (\d+) of \1 pixels").Count);
+        Assert.Equal(2, Regex.Matches(scenes[5], @"WorkingEnd .* rgba\(0.039, 0.078, 0.784, 1\)").Count);
+        Assert.DoesNotContain("Painted face", scenes[6]);
     }
 
     [Fact]

@@ -150,9 +150,9 @@ internal sealed partial class Workshop
             // a dot.
             var from = tool.lastCanvas == exposed && (tool.lastBrush - local).sqrMagnitude < 0.09f
                 ? tool.lastBrush : local;
-            // Moves under 1 mm (0.000001 squared) on the same canvas are skipped unless the press
-            // is new.
-            if (!started && tool.lastCanvas == exposed && (local - from).sqrMagnitude < 0.000001f)
+            // Moves under 1 mm (0.000001 squared) from the last brush point on the same canvas are
+            // skipped unless the press is new.
+            if (!started && tool.lastCanvas == exposed && (local - tool.lastBrush).sqrMagnitude < 0.000001f)
                 return;
             // Width is 0.05 for a roller; for a brush BrushMm is clamped to 2–30 and scaled, so 10
             // gives 0.005. Colour is clear when erasing, white for foam, otherwise the tool's

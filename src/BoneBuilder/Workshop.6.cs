@@ -274,8 +274,9 @@ internal sealed partial class Workshop
             var poolee = awaiter.GetResult();
             if (!poolee)
             {
-                // The spawn failed, so the request is cleared to allow another cut.
-                wood.Request = 0;
+                // The spawn failed, so its own request is cleared to allow another cut; a newer
+                // request keeps its token.
+                if (wood.Request == token) wood.Request = 0;
                 yield break;
             }
             var piece = workshop.Register(poolee);
