@@ -126,7 +126,7 @@ namespace BoneBuilder
         /// </summary>
         internal void RestoreFingers() {
             foreach (var grip in Grips)
-                if ((bool)grip && basePoses.TryGetValue(grip.GetInstanceID(), out var pose)) grip.handPose = pose;
+                if (grip && basePoses.TryGetValue(grip.GetInstanceID(), out var pose)) grip.handPose = pose;
         }
 
         /// <summary>

@@ -226,13 +226,11 @@ internal sealed class StockSolid : List<Vector3[]>
         // Abs makes the result independent of winding; a box of size (1, 1, 1) sums to 6 and gives
         // a volume of 1.
         volume = Mathf.Abs((float)(sum / 6.0));
-        // The casts convert the managed lists' arrays into the Il2Cpp array types that the Mesh
-        // properties take.
         Mesh mesh = new Mesh
         {
-            vertices = (Il2CppStructArray<Vector3>)vertices.ToArray(),
-            uv = (Il2CppStructArray<Vector2>)texture.ToArray(),
-            triangles = (Il2CppStructArray<int>)triangles.ToArray(),
+            vertices = vertices.ToArray(),
+            uv = texture.ToArray(),
+            triangles = triangles.ToArray(),
         };
         mesh.RecalculateNormals();
         mesh.RecalculateBounds();

@@ -99,9 +99,8 @@ internal sealed partial class Workshop
             tool.lastCanvas = null;
             return;
         }
-        var managed = receiver;
         // The solid is built once from OriginalSize as a box and then cached on the item.
-        var solid = managed.Solid ?? (managed.Solid = StockSolid.Box(receiver.OriginalSize));
+        var solid = receiver.Solid ??= StockSolid.Box(receiver.OriginalSize);
         if (Mod.InstantPaint.Value && tool.Kind == Kind.Roller)
         {
             // The flood runs once per press per piece: on a new press, or when the roller moves
@@ -246,7 +245,7 @@ internal sealed partial class Workshop
     /// cancel each other. A held material stock is returned as is. An empty, gripping hand gets the
     /// nearest frozen stock within 7.5 cm, measured to its collider or any of its metal boxes.
     /// </summary>
-    private Item PressedStock(Il2CppSLZ.Marrow.Hand hand, int index)
+    private Item PressedStock(Hand hand, int index)
     {
         var down = hand && hand.Controller && hand.Controller.GetBButton();
         var pressed = down && !freezePressed[index];
@@ -370,7 +369,7 @@ internal sealed partial class Workshop
         DrawFromBelt(Player.RightHand, 1);
     }
 
-    private void DrawFromBelt(Il2CppSLZ.Marrow.Hand hand, int index)
+    private void DrawFromBelt(Hand hand, int index)
     {
         if (!hand || !hand.Controller) return;
         // Hysteresis: a grip counts as pulling above 0.6 and stays latched until it falls to 0.3,
@@ -395,7 +394,7 @@ internal sealed partial class Workshop
         }
     }
 
-    private IEnumerator DeliverNail(Il2CppSLZ.Marrow.Hand hand, int index, Kind kind, int generation)
+    private IEnumerator DeliverNail(Hand hand, int index, Kind kind, int generation)
     {
         try
         {
@@ -403,7 +402,7 @@ internal sealed partial class Workshop
         // until the task finishes.
         var spawnable = new Spawnable
         {
-            crateRef = new SpawnableCrateReference("Workshop.BoneBuilder.Spawnable." + kind)
+            crateRef = new SpawnableCrateReference(Catalog.Prefix + kind)
         };
         AssetSpawner.Register(spawnable);
         var ready = AssetSpawner.SpawnAsync(spawnable, hand.transform.position,
@@ -516,7 +515,7 @@ internal sealed partial class Workshop
         return true;
     }
 
-    private void GuideHand(Il2CppSLZ.Marrow.Hand hand, int index)
+    private void GuideHand(Hand hand, int index)
     {
         var guide = guides[index];
         // The guide shows only with snapping on, the trigger held past 0.55, and an unfrozen
@@ -568,8 +567,7 @@ internal sealed partial class Workshop
             // Skips non-stock colliders, pieces in the held group, and stock already seen through
             // another collider.
             if (receiver == null || Together(held, receiver) || !seenStock.Add(receiver.Id)) continue;
-            var candidate = receiver;
-            var receiverSolid = candidate.Solid ?? (candidate.Solid = StockSolid.Box(receiver.OriginalSize));
+            var receiverSolid = receiver.Solid ??= StockSolid.Box(receiver.OriginalSize);
             var receiverFrame = NearestFrame(held.Root.rotation, receiver.Root.rotation);
             var frameError = Quaternion.Angle(held.Root.rotation, receiverFrame);
             // The held rotation is snapped to the receiver's frames and rejected beyond
@@ -629,7 +627,7 @@ internal sealed partial class Workshop
                         {
                             targetValid = contactValid;
                             bestScore = contactScore;
-                            targetStock = candidate;
+                            targetStock = receiver;
                             targetFace = receiverIndex;
                             frame = receiverFrame;
                             freePosition = contactPosition;
@@ -678,7 +676,7 @@ internal sealed partial class Workshop
                     // Pieces of the same kind, or two beams, snap centre to centre when within
                     // reach, taking a 0.18 bonus.
                     var centerAligns = centerPull.sqrMagnitude <= pairingDistance * pairingDistance &&
-                        (candidate.Kind == held.Kind || (Catalog.IsBeam(candidate.Kind) && Catalog.IsBeam(held.Kind)));
+                        (receiver.Kind == held.Kind || (Catalog.IsBeam(receiver.Kind) && Catalog.IsBeam(held.Kind)));
                     if (centerAligns) { targetPull = centerPull; overlapping = true; }
                     // Without an anchor or centre pull, the projected centre must lie on the
                     // receiver face.
@@ -698,7 +696,7 @@ internal sealed partial class Workshop
                     if (!candidateValid && (targetValid || score >= bestScore)) continue;
                     targetValid = candidateValid;
                     bestScore = score;
-                    targetStock = candidate;
+                    targetStock = receiver;
                     targetFace = receiverIndex;
                     frame = receiverFrame;
                     freePosition = candidatePosition;
@@ -721,7 +719,7 @@ internal sealed partial class Workshop
                 var other = StockAt(nearby[i]);
                 if (other == null || other == targetStock || Together(held, other) || !seenStock.Add(other.Id))
                     continue;
-                var otherSolid = other.Solid ?? (other.Solid = StockSolid.Box(other.OriginalSize));
+                var otherSolid = other.Solid ??= StockSolid.Box(other.OriginalSize);
                 for (var otherIndex = 0; otherIndex < otherSolid.Count; otherIndex++)
                 {
                     var otherFace = otherSolid.Geometry[otherIndex];

@@ -306,8 +306,7 @@ internal sealed partial class Workshop
                 if (!b.cured || b.peer == null || !b.peer.Root || !seam.owner.Root) continue;
                 var a = seam.owner;
                 var other = b.peer;
-                var edge = a.Id < other.Id ? new ValueTuple<int, int>(a.Id, other.Id)
-                    : new ValueTuple<int, int>(other.Id, a.Id);
+                var edge = a.Id < other.Id ? (a.Id, other.Id) : (other.Id, a.Id);
                 // Add fails for later beads of the same pair, and an existing foamBonds entry
                 // means the edge already exists.
                 if (!liveBonds.Add(edge) || foamBonds.ContainsKey(edge)) continue;
@@ -594,8 +593,8 @@ internal sealed partial class Workshop
         if (!outlines.Remove(item, out var old)) return;
         // Deactivating first hides the outline at once, since Destroy takes effect only later in
         // the frame.
-        if (old.Item1) { old.Item1.SetActive(false); UnityEngine.Object.Destroy(old.Item1); }
-        if (old.Item2) UnityEngine.Object.Destroy(old.Item2);
+        if (old.outline) { old.outline.SetActive(false); UnityEngine.Object.Destroy(old.outline); }
+        if (old.mesh) UnityEngine.Object.Destroy(old.mesh);
     }
 
     /// <summary>
@@ -608,7 +607,7 @@ internal sealed partial class Workshop
     {
         if (!item.Frozen || !Mod.Outline.Value) { ClearOutline(item); return; }
         var solid = item.Solid ??= StockSolid.Box(item.OriginalSize);
-        if (outlines.TryGetValue(item, out var old) && old.Item3 == solid) return;
+        if (outlines.TryGetValue(item, out var old) && old.shape == solid) return;
         ClearOutline(item);
         if (!outlineMaterial)
         {

@@ -12,6 +12,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -29,7 +33,7 @@ internal sealed partial class Workshop
 			using FileStream file = File.OpenRead(dj.SlotPath);
 			using GZipStream gzip = new GZipStream(file, CompressionMode.Decompress);
 			using BinaryReader reader = new BinaryReader(gzip);
-			context.version = BuildSlotFormat.CheckHeader(reader, Workshop.SceneKey);
+			context.version = BuildSlotFormat.CheckHeader(reader, SceneKey);
 			Dictionary<Item, string> slotKeys = new Dictionary<Item, string>();
 			int itemCount = Count(reader, 500);
 			// Version 2 and later replace every existing item; version 1 replaces only material
@@ -263,19 +267,19 @@ internal sealed partial class Workshop
 					dj.RemoveNail(index);
 				}
 			}
-			var receivers = Object.FindObjectsOfType<Il2CppSLZ.Marrow.InventorySlotReceiver>();
+			var receivers = Object.FindObjectsOfType<InventorySlotReceiver>();
 			HashSet<int> replacedIds = new HashSet<int>(replaced.Select(p => p.Host.GetInstanceID()));
 			// Replaced items sitting in holster slots are dropped before they are despawned.
-			foreach (Il2CppSLZ.Marrow.InventorySlotReceiver receiver in receivers)
+			foreach (InventorySlotReceiver receiver in receivers)
 			{
-				if ((bool)receiver._slottedWeapon && (bool)receiver._slottedWeapon.interactableHost && replacedIds.Contains(receiver._slottedWeapon.interactableHost.GetInstanceID()))
+				if (receiver._slottedWeapon && receiver._slottedWeapon.interactableHost && replacedIds.Contains(receiver._slottedWeapon.interactableHost.GetInstanceID()))
 				{
 					receiver.DropWeapon();
 				}
 			}
 			foreach (Item old in replaced)
 			{
-				if ((bool)old.Pool)
+				if (old.Pool)
 				{
 					old.Unhold();
 					old.Pool.Despawn();
@@ -312,13 +316,13 @@ internal sealed partial class Workshop
 			int unavailable = 0;
 			// Receivers are queried again after the drops above. Each saved slot key goes into the
 			// first matching empty receiver, and failed inserts are counted.
-			receivers = Object.FindObjectsOfType<Il2CppSLZ.Marrow.InventorySlotReceiver>();
+			receivers = Object.FindObjectsOfType<InventorySlotReceiver>();
 			foreach (KeyValuePair<Item, string> pair in slotKeys)
 			{
 				bool inserted = false;
-				foreach (Il2CppSLZ.Marrow.InventorySlotReceiver receiver in receivers)
+				foreach (InventorySlotReceiver receiver in receivers)
 				{
-					if (SlotKey(receiver) == pair.Value && !(bool)receiver._slottedWeapon)
+					if (SlotKey(receiver) == pair.Value && !receiver._slottedWeapon)
 					{
 						inserted = receiver.InsertInSlot(pair.Key.Host);
 						break;
@@ -344,14 +348,13 @@ internal sealed partial class Workshop
 		/// </summary>
 		internal IEnumerator StageItems(Kind kind, Vector3 position, Quaternion rotation)
 		{
-			Il2CppSLZ.Marrow.Data.Spawnable spawnable = new Il2CppSLZ.Marrow.Data.Spawnable();
+			Spawnable spawnable = new Spawnable();
 
-			spawnable.crateRef = new Il2CppSLZ.Marrow.Warehouse.SpawnableCrateReference("Workshop.BoneBuilder.Spawnable." + kind);
-			Il2CppSLZ.Marrow.Data.Spawnable pallet = spawnable;
-			Il2CppSLZ.Marrow.Pool.AssetSpawner.Register(pallet);
+			spawnable.crateRef = new SpawnableCrateReference(Catalog.Prefix + kind);
+			AssetSpawner.Register(spawnable);
 
-			Il2CppCysharp.Threading.Tasks.UniTask<Il2CppSLZ.Marrow.Pool.Poolee>.Awaiter awaiter = Il2CppSLZ.Marrow.Pool.AssetSpawner.SpawnAsync(pallet, position, rotation, new Il2CppSystem.Nullable<Vector3>(Vector3.one), null, true, new Il2CppSystem.Nullable<int>(), null, null, null).GetAwaiter();
-			Il2CppSLZ.Marrow.Pool.Poolee result;
+			var awaiter = AssetSpawner.SpawnAsync(spawnable, position, rotation, new Il2CppSystem.Nullable<Vector3>(Vector3.one), null, true, new Il2CppSystem.Nullable<int>(), null, null, null).GetAwaiter();
+			Poolee result;
 			while (!awaiter.IsCompleted)
 			{
 				yield return null;
@@ -359,9 +362,9 @@ internal sealed partial class Workshop
 			result = awaiter.GetResult();
 			// A changed supplyGeneration or a missing result aborts the load, and any piece that
 			// did spawn is despawned first.
-			if (generation != dj.supplyGeneration || !(bool)(Object)result)
+			if (generation != dj.supplyGeneration || !result)
 			{
-				if ((bool)(Object)result)
+				if (result)
 				{
 					result.Despawn();
 				}
@@ -456,18 +459,18 @@ internal sealed partial class Workshop
 		{
 			foreach (Fastener pin in j.pins)
 			{
-				if ((bool)(Object)pin.Face)
+				if (pin.Face)
 				{
-					Object.Destroy((Object)((Component)pin.Face).gameObject);
+					Object.Destroy(pin.Face.gameObject);
 				}
-				if ((bool)(Object)pin.TrimmedMesh)
+				if (pin.TrimmedMesh)
 				{
-					Object.Destroy((Object)pin.TrimmedMesh);
+					Object.Destroy(pin.TrimmedMesh);
 				}
 			}
 			foreach (Item item in j.staged)
 			{
-				if ((bool)(Object)item.Pool)
+				if (item.Pool)
 				{
 					item.Body.detectCollisions = true;
 					item.Body.isKinematic = false;

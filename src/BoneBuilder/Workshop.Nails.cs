@@ -227,13 +227,12 @@ internal sealed partial class Workshop
             nail.triggerDown = fired;
         }
         if (!found) { HideNailGuide(nail); return; }
-        // Guide materials are created once and shared by every nail. Render queue 4000 puts them
-        // in the overlay range.
+        // Guide materials are created once and shared by every nail.
         if (!nailGuideMaterial)
         {
             Shader shader = Shader.Find("Sprites/Default"); if (!shader) return;
             nailGuideMaterial = new Material(shader) { color = new Color(0.13f, 1f, 0.22f) };
-            nailGuideMaterial.renderQueue = 4000;
+            nailGuideMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Overlay;
         }
         if (!nail.GuideLine)
         {
@@ -242,7 +241,7 @@ internal sealed partial class Workshop
             renderer.startWidth = 0.002f; renderer.endWidth = 0.004f;
             // ZTest 8 (Always) with depth writes off lets the line show through the wood. If the
             // colored shader is missing, it falls back to the guide material's shader.
-            if (!nailLineMaterial) { Shader colored = Shader.Find("Hidden/Internal-Colored"); nailLineMaterial = new Material(colored ? colored : nailGuideMaterial.shader); nailLineMaterial.color = new Color(0.13f, 1f, 0.22f); nailLineMaterial.SetInt("_ZTest", 8); nailLineMaterial.SetInt("_ZWrite", 0); nailLineMaterial.renderQueue = 4000; }
+            if (!nailLineMaterial) { Shader colored = Shader.Find("Hidden/Internal-Colored"); nailLineMaterial = new Material(colored ? colored : nailGuideMaterial.shader); nailLineMaterial.color = new Color(0.13f, 1f, 0.22f); nailLineMaterial.SetInt("_ZTest", 8); nailLineMaterial.SetInt("_ZWrite", 0); nailLineMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Overlay; }
             renderer.sharedMaterial = nailLineMaterial;
             nail.GuideLine = renderer;
             // The gun has no guide parts, so only held nails get their renderers tinted.
@@ -378,7 +377,7 @@ internal sealed partial class Workshop
             // per second times the step means the hammer moves outward, against the axis.
             Vector3 hammerVelocity = tip - hammer.Last - pin.Velocity(pin.Head) * Time.fixedDeltaTime;
             if (Vector3.Dot(hammerVelocity, pin.Axis) > -0.3f * Time.fixedDeltaTime) continue;
-            HelperMethods.SpawnCrate("Workshop.BoneBuilder.Spawnable." + pin.Kind.ToString(), pin.Surface - pin.Axis * (0.08f * pin.Stretch), pin.Face.rotation, Vector3.one, true, null, null);
+            HelperMethods.SpawnCrate(Catalog.Prefix + pin.Kind, pin.Surface - pin.Axis * (0.08f * pin.Stretch), pin.Face.rotation, Vector3.one, true, null, null);
             RemoveNail(pulled);
             return;
         }

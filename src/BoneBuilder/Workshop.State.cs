@@ -6,6 +6,8 @@
  * then splits one piece of stock in two, moving fasteners, paint and foam across the cut plane
  * before it marks assemblies as changed.
  */
+using System.Collections;
+using System.Collections.Generic;
 using Il2CppCysharp.Threading.Tasks;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
@@ -38,7 +40,7 @@ internal sealed partial class Workshop
         internal Item item;
         internal Transform parent;
         internal GameObject proxy;
-        internal readonly System.Collections.Generic.List<(Collider proxy, Collider real)> shapes = new();
+        internal readonly List<(Collider proxy, Collider real)> shapes = new();
     }
     /// <summary>
     /// A root item with its recorded mass, the member parts, and a local solid and bounds for each
@@ -48,8 +50,8 @@ internal sealed partial class Workshop
     {
         internal Item root;
         internal float rootMass;
-        internal readonly System.Collections.Generic.List<Member> parts = new();
-        internal readonly System.Collections.Generic.Dictionary<Item, (StockSolid local, Bounds bounds)> geometry = new();
+        internal readonly List<Member> parts = new();
+        internal readonly Dictionary<Item, (StockSolid local, Bounds bounds)> geometry = new();
     }
     /// <summary>
     /// A is the fastener's A surface when Owner is set and FoamA otherwise, so nailed and foam
@@ -83,13 +85,13 @@ internal sealed partial class Workshop
     private sealed class Seam
     {
         internal Item owner;
-        internal readonly System.Collections.Generic.List<Bead> beads = new();
+        internal readonly List<Bead> beads = new();
         internal Mesh mesh;
         internal GameObject view;
         internal bool dirty = true;
-        internal readonly System.Collections.Generic.List<Vector3> vertices = new();
-        internal readonly System.Collections.Generic.List<Color> colors = new();
-        internal readonly System.Collections.Generic.List<int> indices = new();
+        internal readonly List<Vector3> vertices = new();
+        internal readonly List<Color> colors = new();
+        internal readonly List<int> indices = new();
         /// <summary>
         /// Rebuild sets next to 0.12 s after the last rebuild.
         /// </summary>
@@ -214,25 +216,25 @@ internal sealed partial class Workshop
     /// CutJob treats an item as live only while this map still holds that same instance under its
     /// Id.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<int, Item> items = new();
-    private readonly System.Collections.Generic.Dictionary<int, Item> byPool = new();
-    private readonly System.Collections.Generic.Dictionary<int, Item> gripOwners = new();
-    private readonly System.Collections.Generic.Dictionary<Item, Assembly> groups = new();
-    private readonly System.Collections.Generic.List<Item> held = new(4);
-    private readonly System.Collections.Generic.List<Edge> edges = new();
-    private readonly System.Collections.Generic.Dictionary<Item, (NailSurface surface, Vector3 position, Vector3 normal)> releaseContacts = new();
-    private readonly System.Collections.Generic.Dictionary<Item, Seam> seams = new();
-    private readonly System.Collections.Generic.List<Item> emptySeams = new();
-    private readonly System.Collections.Generic.Dictionary<(int, int), Edge> foamBonds = new();
-    private readonly System.Collections.Generic.HashSet<(int, int)> liveBonds = new();
-    private readonly System.Collections.Generic.List<(int, int)> staleBonds = new();
+    private readonly Dictionary<int, Item> items = new();
+    private readonly Dictionary<int, Item> byPool = new();
+    private readonly Dictionary<int, Item> gripOwners = new();
+    private readonly Dictionary<Item, Assembly> groups = new();
+    private readonly List<Item> held = new(4);
+    private readonly List<Edge> edges = new();
+    private readonly Dictionary<Item, (NailSurface surface, Vector3 position, Vector3 normal)> releaseContacts = new();
+    private readonly Dictionary<Item, Seam> seams = new();
+    private readonly List<Item> emptySeams = new();
+    private readonly Dictionary<(int, int), Edge> foamBonds = new();
+    private readonly HashSet<(int, int)> liveBonds = new();
+    private readonly List<(int, int)> staleBonds = new();
     /// <summary>
     /// CutJob despawns a freshly spawned piece that appears in this list.
     /// </summary>
-    private readonly System.Collections.Generic.List<Item> excess = new();
-    private readonly System.Collections.Generic.Dictionary<int, Item> proxyOwners = new();
+    private readonly List<Item> excess = new();
+    private readonly Dictionary<int, Item> proxyOwners = new();
     private float offsetCm = 10f;
-    private readonly System.Collections.Generic.Dictionary<Item, (GameObject outline, Mesh mesh, StockSolid shape)> outlines = new();
+    private readonly Dictionary<Item, (GameObject outline, Mesh mesh, StockSolid shape)> outlines = new();
     /// <summary>
     /// Two slots each, indexed in parallel.
     /// </summary>
@@ -249,9 +251,9 @@ internal sealed partial class Workshop
     private Il2CppReferenceArray<Collider> obstructions = new(96);
     private readonly Il2CppReferenceArray<Collider> contacts = new(24);
     private readonly Il2CppStructArray<RaycastHit> rays = new(24);
-    private readonly System.Collections.Generic.HashSet<int> seenStock = new();
+    private readonly HashSet<int> seenStock = new();
 
-    private readonly System.Collections.Generic.List<Fastener> nails = new();
+    private readonly List<Fastener> nails = new();
     private readonly Connections graph = new();
 
     private sealed class CutJob
@@ -267,7 +269,7 @@ internal sealed partial class Workshop
         /// <summary>
         /// Polls the spawn task once per frame, then validates and performs the cut.
         /// </summary>
-        internal System.Collections.IEnumerator Run()
+        internal IEnumerator Run()
         {
             var awaiter = pending.GetAwaiter();
             while (!awaiter.IsCompleted) { yield return null; }
@@ -345,10 +347,10 @@ internal sealed partial class Workshop
     {
         public Workshop dj;
         public int generation;
-        public System.Collections.Generic.List<Item> staged;
-        public System.Collections.Generic.List<Fastener> pins;
-        public System.Collections.Generic.List<Edge> pendingEdges;
-        public System.Collections.Generic.Dictionary<Item, Seam> newSeams;
+        public List<Item> staged;
+        public List<Fastener> pins;
+        public List<Edge> pendingEdges;
+        public Dictionary<Item, Seam> newSeams;
         public bool committed;
     }
 }

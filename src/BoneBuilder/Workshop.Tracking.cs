@@ -180,14 +180,13 @@ internal sealed partial class Workshop
         if (!pool) return null;
         int id = pool.GetInstanceID();
         if (byPool.TryGetValue(id, out var existing)) return existing;
-        string barcode = (pool.SpawnableCrate as Scannable)?.Barcode?.ID;
-        const string prefix = "Workshop.BoneBuilder.Spawnable.";
+        string barcode = pool.SpawnableCrate?.Barcode?.ID;
         // Barcodes outside the add-on's namespace are ignored.
-        if (barcode?.StartsWith(prefix, StringComparison.Ordinal) != true) return null;
+        if (barcode?.StartsWith(Catalog.Prefix, StringComparison.Ordinal) != true) return null;
         // Keep the name-to-value mapping invertible; reject numeric or padded
         // names that Enum.TryParse would also accept.
-        if (!Enum.TryParse(barcode.Substring(prefix.Length), false, out Kind kind) ||
-            barcode != prefix + kind)
+        if (!Enum.TryParse(barcode.Substring(Catalog.Prefix.Length), false, out Kind kind) ||
+            barcode != Catalog.Prefix + kind)
             return null;
         // TryParse also accepts combined flag values, so membership is checked separately.
         if (!Enum.IsDefined(typeof(Kind), kind)) return null;
@@ -243,10 +242,8 @@ internal sealed partial class Workshop
             {
                 item.ApplyGrip(grip);
                 if (grip.attachedHands == null) continue;
-                var enumerator = grip.attachedHands.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (Hand hand in grip.attachedHands)
                 {
-                    Hand hand = enumerator.Current;
                     grip.SetTargetInWorld(hand, grip.targetTransform.position, grip.targetTransform.rotation);
                     grip.UpdateJointConfiguration(hand);
                 }
@@ -557,7 +554,7 @@ internal sealed partial class Workshop
         Vector3 spawn = wood.Root.position;
         try
         {
-            var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(((Scannable)wood.Pool.SpawnableCrate).Barcode.ID) };
+            var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(wood.Pool.SpawnableCrate.Barcode.ID) };
             AssetSpawner.Register(spawnable);
             var pending = AssetSpawner.SpawnAsync(spawnable, spawn,
                 wood.Root.rotation, new Il2CppSystem.Nullable<Vector3>(Vector3.one), null, true,
