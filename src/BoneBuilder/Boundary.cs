@@ -160,13 +160,13 @@ static class AssemblyTopology {
         var components = new List<List<T>>();
         foreach (var start in neighbours.Keys) {
             if (!seen.Add(start)) continue;
-            var components_ = new List<T> { start };
+            var component = new List<T> { start };
             // Breadth-first: the list itself is the queue and grows while i walks it. Items that
             // appear in no edge are never returned.
-            for (int i = 0; i < components_.Count; i++)
-                foreach (var n in neighbours[components_[i]])
-                    if (seen.Add(n)) components_.Add(n);
-            components.Add(components_);
+            for (int i = 0; i < component.Count; i++)
+                foreach (var n in neighbours[component[i]])
+                    if (seen.Add(n)) component.Add(n);
+            components.Add(component);
         }
         return components;
     }

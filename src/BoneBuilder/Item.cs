@@ -197,7 +197,7 @@ namespace BoneBuilder
         void ConfigureGrip(Grip grip) {
             // Earlier names are preferred; the search below ranks candidates by their position in
             // this list.
-            string[] pose_names = Kind switch {
+            string[] poseNames = Kind switch {
                 Kind.Nail or Kind.LongNail => new[] { "PinchGrip", "ChargingHandle", "SoftGrab" },
                 Kind.Plank or Kind.ShortPlank or Kind.PlywoodSmall or Kind.PlywoodMedium or Kind.PlywoodLarge =>
                     new[] { "BoxEdgeGrip", "BoxSandwichGrip", "SoftGrab" },
@@ -213,16 +213,16 @@ namespace BoneBuilder
             if (!tuned) {
                 // Searches when the cache has no entry or its entry has been destroyed; a failed
                 // TryGetValue leaves pose null.
-                if (!poses.TryGetValue(pose_names[0], out pose) || !pose) {
+                if (!poses.TryGetValue(poseNames[0], out pose) || !pose) {
                     // The rank starts past the end so that any match wins, and each better match
                     // lowers it.
-                    int rank = pose_names.Length;
+                    int rank = poseNames.Length;
                     foreach (var candidate in Resources.FindObjectsOfTypeAll<HandPose>()) {
                         // Spaces and underscores are dropped and case is ignored, so "Box_Edge
                         // Grip" matches "BoxEdgeGrip".
-                        string candidate_name = candidate.name.Replace(" ", "").Replace("_", "");
-                        int index = Array.FindIndex(pose_names, p =>
-                            string.Equals(p, candidate_name, StringComparison.OrdinalIgnoreCase));
+                        string candidateName = candidate.name.Replace(" ", "").Replace("_", "");
+                        int index = Array.FindIndex(poseNames, p =>
+                            string.Equals(p, candidateName, StringComparison.OrdinalIgnoreCase));
                         if (index < 0 || index >= rank) continue;
                         var data = candidate.poseData;
                         if (data == null || data.Length == 0 || data[0].poseArray == null ||
@@ -235,7 +235,7 @@ namespace BoneBuilder
                     // A fallback match is not cached and is searched for again on the next grip.
                     // For example, a plank that finds only "SoftGrab" gets rank 2, uses that pose
                     // and caches nothing.
-                    if (rank == 0) poses[pose_names[0]] = pose;
+                    if (rank == 0) poses[poseNames[0]] = pose;
                 }
             }
             // Use the first prioritized Bonelab pose.
@@ -253,13 +253,13 @@ namespace BoneBuilder
             grip.targetTransform = target;
             ApplyGrip(grip);
             grip.gripOptions |= InteractionOptions.ForcePullGrip;
-            var fpull = grip.GetComponent<ForcePullGrip>();
-            if (!fpull) fpull = grip.gameObject.AddComponent<ForcePullGrip>();
-            fpull._grip = grip;
-            fpull.maxSpeed = MaterialStock ? 3f : 12f;
+            var pull = grip.GetComponent<ForcePullGrip>();
+            if (!pull) pull = grip.gameObject.AddComponent<ForcePullGrip>();
+            pull._grip = grip;
+            pull.maxSpeed = MaterialStock ? 3f : 12f;
             // The pull component is added only once to the host's list, so reconfiguring a grip
             // does not register it twice.
-            if (Host._fpGrips != null && !Host._fpGrips.Contains(fpull)) Host._fpGrips.Add(fpull);
+            if (Host._fpGrips != null && !Host._fpGrips.Contains(pull)) Host._fpGrips.Add(pull);
             // Covers metal and tools; for metal, the constructor later overrides the radius with
             // 0.09.
             if (!Wood) {
@@ -282,8 +282,8 @@ namespace BoneBuilder
             var position = pose ? pose.localPosition : Vector3.zero;
             grip.targetTransform.localPosition = position +
                 new Vector3(s[0].Value, s[1].Value, s[2].Value) * 0.01f;
-            float tip_axis = Catalog.IsNail(Kind) || Kind == Kind.Hammer ? -90f : 0f;
-            var orientation = pose ? pose.localRotation : Quaternion.Euler(tip_axis, 0f, 0f);
+            float tipAngle = Catalog.IsNail(Kind) || Kind == Kind.Hammer ? -90f : 0f;
+            var orientation = pose ? pose.localRotation : Quaternion.Euler(tipAngle, 0f, 0f);
             grip.targetTransform.localRotation = orientation *
                 Quaternion.Euler(s[3].Value, s[4].Value, s[5].Value);
         }

@@ -51,8 +51,8 @@ internal sealed class PaintedFace
         // shows through.
         pixels = source == null ? new Color32[width * height] : (Color32[])source.pixels.Clone();
         texture = new Texture2D(width, height, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
-        Material base_ = owner.Visual.GetComponentInChildren<MeshRenderer>().sharedMaterial;
-        ink = new Material(base_);
+        Material baseMaterial = owner.Visual.GetComponentInChildren<MeshRenderer>().sharedMaterial;
+        ink = new Material(baseMaterial);
         // Makes the copied material alpha-blended and transparent, with no depth write and no
         // depth, normals or shadow passes.
         ink.SetFloat("_Surface", 2f);

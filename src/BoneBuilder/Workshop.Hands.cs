@@ -108,8 +108,8 @@ internal sealed partial class Workshop
             if (started || tool.lastFilled != receiver)
             {
                 // One stroke floods every face of the piece.
-                foreach (var outside in solid)
-                    receiver.Canvas(outside).Fill(tool.paintColor);
+                foreach (var face in solid)
+                    receiver.Canvas(face).Fill(tool.paintColor);
                 if (seams.TryGetValue(receiver, out var receiverSeam))
                 {
                     // Beads older than 1.4 s take the new colour and younger ones keep theirs; the
@@ -126,10 +126,10 @@ internal sealed partial class Workshop
         var normal = receiver.Root.InverseTransformDirection(hit.normal);
         var local = receiver.Root.InverseTransformPoint(hit.point);
         // A detail brush in eraser mode paints clear, and only onto faces that already have paint.
-        var corrects = tool.Kind == Kind.DetailBrush && Mod.Eraser.Value;
+        var erasing = tool.Kind == Kind.DetailBrush && Mod.Eraser.Value;
         // Every tool but foam first offers the point to PaintFoam, and a true result ends the
         // stroke; the eraser passes a fixed colour here.
-        if (!foam && PaintFoam(receiver, local, corrects ? new(0.91f, 0.8f, 0.55f) : tool.paintColor))
+        if (!foam && PaintFoam(receiver, local, erasing ? new(0.91f, 0.8f, 0.55f) : tool.paintColor))
             return;
         foreach (var face in solid)
         {
@@ -140,25 +140,25 @@ internal sealed partial class Workshop
                 Mathf.Abs(Vector3.Dot(local - face[0], outward)) > 0.002f) continue;
             // Erasing looks up existing paint instead of calling Canvas, so a face that was never
             // painted gives null and ends the stroke.
-            var exposed = corrects
+            var canvas = erasing
                 ? receiver.paint.Find(p => p.face == face)
                 : receiver.Canvas(face);
-            if (exposed == null) { tool.lastCanvas = null; return; }
+            if (canvas == null) { tool.lastCanvas = null; return; }
             // The segment continues from the last brush point only on the same canvas and within
             // 0.3 m (0.09 squared); otherwise it starts and ends at the current point, which makes
             // a dot.
-            var from = tool.lastCanvas == exposed && (tool.lastBrush - local).sqrMagnitude < 0.09f
+            var from = tool.lastCanvas == canvas && (tool.lastBrush - local).sqrMagnitude < 0.09f
                 ? tool.lastBrush : local;
             // Moves under 1 mm (0.000001 squared) from the last brush point on the same canvas are
             // skipped unless the press is new.
-            if (!started && tool.lastCanvas == exposed && (local - tool.lastBrush).sqrMagnitude < 0.000001f)
+            if (!started && tool.lastCanvas == canvas && (local - tool.lastBrush).sqrMagnitude < 0.000001f)
                 return;
             // Width is 0.05 for a roller; for a brush BrushMm is clamped to 2–30 and scaled, so 10
             // gives 0.005. Colour is clear when erasing, white for foam, otherwise the tool's
             // paint.
-            exposed.Stroke(from, local, tool.Kind == Kind.Roller ? 0.05f :
+            canvas.Stroke(from, local, tool.Kind == Kind.Roller ? 0.05f :
                 Mathf.Clamp(Mod.BrushMm.Value, 2, 30) * 0.0005f,
-                corrects ? Color.clear : foam ? Color.white : tool.paintColor);
+                erasing ? Color.clear : foam ? Color.white : tool.paintColor);
             if (foam)
             {
                 // One adhesive mark per 0.015 of travel, from 1 to 24; a 0.05 segment gives
@@ -171,7 +171,7 @@ internal sealed partial class Workshop
             if (tool.Kind == Kind.Roller)
                 WrapRoller(receiver, solid, face, outward, from, local, tool.paintColor);
             // The canvas and point are kept so the next frame's stroke continues from here.
-            tool.lastCanvas = exposed;
+            tool.lastCanvas = canvas;
             tool.lastBrush = local;
             return;
         }
@@ -280,8 +280,8 @@ internal sealed partial class Workshop
             var distance = (stock.Physical.ClosestPoint(hand.transform.position) -
                 hand.transform.position).sqrMagnitude;
             if (stock.MetalBoxes != null)
-                foreach (var bar in stock.MetalBoxes)
-                    distance = Mathf.Min(distance, (bar.ClosestPoint(hand.transform.position) -
+                foreach (var box in stock.MetalBoxes)
+                    distance = Mathf.Min(distance, (box.ClosestPoint(hand.transform.position) -
                         hand.transform.position).sqrMagnitude);
             if (distance >= bestDistance) continue;
             bestDistance = distance;
@@ -460,10 +460,10 @@ internal sealed partial class Workshop
         foreach (var axis in directions) foreach (var perp in directions)
         {
             if (Vector3.Dot(axis, perp) != 0) continue;
-            var right = Quaternion.LookRotation(perp, axis);
-            foreach (var twist8 in directions) foreach (var twist in new[] { 0, 45 })
+            var look = Quaternion.LookRotation(perp, axis);
+            foreach (var twistAxis in directions) foreach (var twist in new[] { 0, 45 })
             {
-                var frame = right * Quaternion.AngleAxis(twist, twist8);
+                var frame = look * Quaternion.AngleAxis(twist, twistAxis);
                 if (!list.Exists(p => Mathf.Abs(Quaternion.Dot(p, frame)) > 0.99999f))
                     list.Add(frame);
             }
@@ -584,7 +584,7 @@ internal sealed partial class Workshop
                 // The receiver face normal expressed in held-local axes; the source corners lowest
                 // along it are the ones that would touch that face.
                 var pairedSourceFace = Quaternion.Inverse(receiverFrame) * receiverDirection;
-                var furthest = float.PositiveInfinity;
+                var lowest = float.PositiveInfinity;
                 var contactCorner = default(Vector3);
                 var contacts = 0;
                 foreach (var corner in sourceSolid.Corners)
@@ -592,13 +592,13 @@ internal sealed partial class Workshop
                     var outward = Vector3.Dot(corner, pairedSourceFace);
                     // Corners within 0.1 mm of the lowest are averaged, so a flat box side gives
                     // its face centre and a single corner gives itself.
-                    if (outward < furthest - 0.0001f)
+                    if (outward < lowest - 0.0001f)
                     {
-                        furthest = outward;
+                        lowest = outward;
                         contactCorner = corner;
                         contacts = 1;
                     }
-                    else if (Mathf.Abs(outward - furthest) <= 0.0001f)
+                    else if (Mathf.Abs(outward - lowest) <= 0.0001f)
                     {
                         contactCorner += corner;
                         contacts++;
@@ -657,7 +657,7 @@ internal sealed partial class Workshop
                     // Anchors pull only within 0.7 of the reach (0.49 squared); cornerIndex -1
                     // tests the projected centre before the corners.
                     var targetDistance = pairingDistance * pairingDistance * 0.49f;
-                    var overlapping = false;
+                    var pulled = false;
                     for (var cornerIndex = -1; cornerIndex < sourceFace.Length; cornerIndex++)
                     {
                         var sourcePoint = cornerIndex < 0 ? projectedCenter :
@@ -667,7 +667,7 @@ internal sealed partial class Workshop
                         {
                             var pull = anchor - receiverPoint;
                             if (pull.sqrMagnitude >= targetDistance) continue;
-                            overlapping = true;
+                            pulled = true;
                             targetDistance = pull.sqrMagnitude;
                             targetPull = receiver.Root.TransformDirection(pull);
                         }
@@ -677,10 +677,10 @@ internal sealed partial class Workshop
                     // reach, taking a 0.18 bonus.
                     var centerAligns = centerPull.sqrMagnitude <= pairingDistance * pairingDistance &&
                         (receiver.Kind == held.Kind || (Catalog.IsBeam(receiver.Kind) && Catalog.IsBeam(held.Kind)));
-                    if (centerAligns) { targetPull = centerPull; overlapping = true; }
+                    if (centerAligns) { targetPull = centerPull; pulled = true; }
                     // Without an anchor or centre pull, the projected centre must lie on the
                     // receiver face.
-                    if (!overlapping && !InsideFace(projected, receiverFace,
+                    if (!pulled && !InsideFace(projected, receiverFace,
                         receiverGeometry.normal, 0.001f)) continue;
                     // The pull is flattened onto the face plane so it cannot change the gap.
                     targetPull = Vector3.ProjectOnPlane(targetPull, receiverDirection);
@@ -708,11 +708,11 @@ internal sealed partial class Workshop
         {
             // Once a clear target exists, the piece is also slid flush with faces of other stock
             // that are at right angles to the target face. Each slide starts from the pose chosen
-            // above, and since centreAlignment shrinks to each accepted offset, only the smallest
+            // above, and since slideLimit shrinks to each accepted offset, only the smallest
             // clear slide under min(reach, 0.09) is kept.
             var face = targetStock.Root.TransformDirection(targetStock.Solid.Geometry[targetFace].normal);
-            var centerAlignment = Mathf.Min(candidateDistance, 0.09f);
-            var freeToo = freePosition;
+            var slideLimit = Mathf.Min(candidateDistance, 0.09f);
+            var chosenPosition = freePosition;
             seenStock.Clear();
             for (var i = 0; i < found; i++)
             {
@@ -730,14 +730,14 @@ internal sealed partial class Workshop
                     {
                         var sourceFace = sourceSolid.Geometry[sourceIndex];
                         if (Vector3.Dot(frame * sourceFace.normal, otherDirection) > -0.999f) continue;
-                        var sourcePoint = freeToo + frame * sourceFace.center;
+                        var sourcePoint = chosenPosition + frame * sourceFace.center;
                         var offset = Vector3.Dot(sourcePoint, otherDirection) - otherPlane;
-                        if (Mathf.Abs(offset) >= centerAlignment) continue;
+                        if (Mathf.Abs(offset) >= slideLimit) continue;
                         var projected = other.Root.InverseTransformPoint(sourcePoint - otherDirection * offset);
                         if (!InsideFace(projected, otherSolid[otherIndex], otherFace.normal, 0.002f)) continue;
-                        var alignedPosition = freeToo - otherDirection * offset;
+                        var alignedPosition = chosenPosition - otherDirection * offset;
                         if (!ClearAt(held, alignedPosition, frame)) continue;
-                        centerAlignment = Mathf.Abs(offset); freePosition = alignedPosition;
+                        slideLimit = Mathf.Abs(offset); freePosition = alignedPosition;
                     }
                 }
             }

@@ -138,7 +138,7 @@ internal sealed partial class Workshop
         foreach (var item in items.Values)
             if (item.Kind == kind && item.Host)
                 foreach (var grip in item.Grips) item.ApplyFingers(grip);
-        foreach (var shape in before) if (shape) Object.Destroy(shape);
+        foreach (var pose in before) if (pose) Object.Destroy(pose);
     }
 
     /// <summary>
@@ -432,14 +432,14 @@ internal sealed partial class Workshop
     /// </summary>
     Item? HeldStock()
     {
-        Item? loop = null;
+        Item? found = null;
         foreach (var item in items.Values)
             if (item.Wood && item.Held && item.Host)
             {
-                if (loop != null) return null;
-                loop = item;
+                if (found != null) return null;
+                found = item;
             }
-        return loop;
+        return found;
     }
 
     /// <summary>

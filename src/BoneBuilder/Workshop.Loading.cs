@@ -30,7 +30,7 @@ internal sealed partial class Workshop
 			// The header read sets context.version, which decides below both which fields exist
 			// and which existing pieces count as replaced.
 			LoadContext context = new LoadContext();
-			using FileStream file = File.OpenRead(dj.SlotPath);
+			using FileStream file = File.OpenRead(workshop.SlotPath);
 			using GZipStream gzip = new GZipStream(file, CompressionMode.Decompress);
 			using BinaryReader reader = new BinaryReader(gzip);
 			context.version = BuildSlotFormat.CheckHeader(reader, SceneKey);
@@ -38,11 +38,11 @@ internal sealed partial class Workshop
 			int itemCount = Count(reader, 500);
 			// Version 2 and later replace every existing item; version 1 replaces only material
 			// stock (see LoadContext.Replaces).
-			Item[] replaced = dj.items.Values.Where(context.Replaces).ToArray();
-			Fastener[] oldNails = dj.nails.ToArray();
+			Item[] replaced = workshop.items.Values.Where(context.Replaces).ToArray();
+			Fastener[] oldNails = workshop.nails.ToArray();
 			// Checks the net count after replacement. With a limit of 100, 30 items present and 10
 			// of them replaced, an 81-item slot gives 81 + 30 - 10 = 101 and is refused.
-			if (itemCount + dj.items.Count - replaced.Length > Mod.Limit.Value)
+			if (itemCount + workshop.items.Count - replaced.Length > Mod.Limit.Value)
 			{
 				throw new InvalidDataException("Increase object limit to load this slot");
 			}
@@ -135,13 +135,13 @@ internal sealed partial class Workshop
 					}
 					item.Canvas(face).RestorePixels(reader, right, up, offset, size, width, height, item.Solid);
 				}
-				dj.saveStatus.ElementName = $"Loading {i + 1}/{itemCount}";
+				workshop.saveStatus.ElementName = $"Loading {i + 1}/{itemCount}";
 			}
 
 			int nailCount = Count(reader, 500);
 			// Only version 1 loads keep the non-stock items already in the scene, so only they add
 			// to this second limit check.
-			int kept = context.version != 1 ? 0 : dj.items.Values.Count(p => !p.MaterialStock);
+			int kept = context.version != 1 ? 0 : workshop.items.Values.Count(p => !p.MaterialStock);
 			if (itemCount + nailCount + kept > Mod.Limit.Value)
 			{
 				throw new InvalidDataException("Increase object limit to load this slot");
@@ -155,7 +155,7 @@ internal sealed partial class Workshop
 				}
 				// The surface is resolved against staged, which at this point holds exactly the
 				// loaded items.
-				NailSurface surface = dj.ReadSurface(reader, staged, out Vector3 anchor);
+				NailSurface surface = workshop.ReadSurface(reader, staged, out Vector3 anchor);
 				Vector3 axis = Vec(reader);
 				Quaternion rotation = Rot(reader);
 				// A temporary nail item is spawned at the anchor converted to world space. Only a
@@ -186,7 +186,7 @@ internal sealed partial class Workshop
 				pin.TipCut = reader.ReadBoolean();
 				if (reader.ReadBoolean())
 				{
-					dj.ApplyGhost(pin);
+					workshop.ApplyGhost(pin);
 				}
 				pin.TrimmedSolid = GetSolid(reader);
 				if (pin.TrimmedSolid != null)
@@ -204,12 +204,12 @@ internal sealed partial class Workshop
 				int edgeCount = Count(reader, 500);
 				for (int e = 0; e < edgeCount; e++)
 				{
-					NailSurface other = dj.ReadSurface(reader, staged, out Vector3 otherAnchor);
+					NailSurface other = workshop.ReadSurface(reader, staged, out Vector3 otherAnchor);
 					Edge edge = new Edge();
 					edge.Owner = pin;
 					edge.B = other;
 					edge.AnchorB = otherAnchor;
-					// Edges are only collected here. They join dj.edges at the commit.
+					// Edges are only collected here. They join workshop.edges at the commit.
 					pendingEdges.Add(edge);
 				}
 			}
@@ -261,10 +261,10 @@ internal sealed partial class Workshop
 			{
 				// The index is looked up again for every nail because each removal shifts the
 				// list. Nails already gone give -1 and are skipped.
-				int index = dj.nails.IndexOf(old);
+				int index = workshop.nails.IndexOf(old);
 				if (index >= 0)
 				{
-					dj.RemoveNail(index);
+					workshop.RemoveNail(index);
 				}
 			}
 			var receivers = Object.FindObjectsOfType<InventorySlotReceiver>();
@@ -296,22 +296,22 @@ internal sealed partial class Workshop
 				item.Frozen = pose.frozen;
 				item.Body.isKinematic = pose.frozen;
 				item.SetDistantGrab(!pose.frozen);
-				dj.RefreshOutline(item);
+				workshop.RefreshOutline(item);
 			}
 			// Syncs transforms so the restored poses are visible to physics before edges, bonds
 			// and supports are rebuilt.
 			Physics.SyncTransforms();
-			dj.nails.AddRange(pins);
-			dj.edges.AddRange(pendingEdges);
+			workshop.nails.AddRange(pins);
+			workshop.edges.AddRange(pendingEdges);
 			foreach (KeyValuePair<Item, Seam> pair in newSeams)
 			{
-				dj.seams.Add(pair.Key, pair.Value);
+				workshop.seams.Add(pair.Key, pair.Value);
 			}
-			dj.RestoreEdges();
-			dj.SyncFoamBonds();
-			dj.assemblyChanged = true;
-			dj.StabilizeAssemblies();
-			dj.RefreshSupports();
+			workshop.RestoreEdges();
+			workshop.SyncFoamBonds();
+			workshop.assemblyChanged = true;
+			workshop.StabilizeAssemblies();
+			workshop.RefreshSupports();
 
 			int unavailable = 0;
 			// Receivers are queried again after the drops above. Each saved slot key goes into the
@@ -336,14 +336,14 @@ internal sealed partial class Workshop
 			// Set only after every step succeeded, which tells JobCleanup to keep what was
 			// spawned.
 			committed = true;
-			dj.saveStatus.ElementName = unavailable != 0
+			workshop.saveStatus.ElementName = unavailable != 0
 				? $"Loaded {itemCount} objects | {unavailable} unavailable slots"
-				: $"Loaded {itemCount} objects: {dj.saveSlot}";
+				: $"Loaded {itemCount} objects: {workshop.saveSlot}";
 		}
 
 		/// <summary>
 		/// Spawns one piece of the given kind from its crate reference and waits for it across
-		/// frames. It then registers the piece, takes it out of dj.excess, and appends it frozen
+		/// frames. It then registers the piece, takes it out of workshop.excess, and appends it frozen
 		/// and without collisions to staged.
 		/// </summary>
 		internal IEnumerator StageItems(Kind kind, Vector3 position, Quaternion rotation)
@@ -362,7 +362,7 @@ internal sealed partial class Workshop
 			result = awaiter.GetResult();
 			// A changed supplyGeneration or a missing result aborts the load, and any piece that
 			// did spawn is despawned first.
-			if (generation != dj.supplyGeneration || !result)
+			if (generation != workshop.supplyGeneration || !result)
 			{
 				if (result)
 				{
@@ -370,13 +370,13 @@ internal sealed partial class Workshop
 				}
 				throw new InvalidOperationException("Load interrupted");
 			}
-			Item item = dj.Register(result);
+			Item item = workshop.Register(result);
 			if (item == null)
 			{
 				result.Despawn();
 				throw new InvalidDataException($"Missing crate {kind}");
 			}
-			dj.excess.Remove(item);
+			workshop.excess.Remove(item);
 			item.Body.isKinematic = true;
 			item.Body.detectCollisions = false;
 			staged.Add(item);
@@ -405,7 +405,7 @@ internal sealed partial class Workshop
 	private IEnumerator LoadBuild()
 	{
 		LoadJob job = new LoadJob();
-		job.dj = this;
+		job.workshop = this;
 		if (!File.Exists(SlotPath))
 		{
 			ShowSlot();
@@ -452,12 +452,12 @@ internal sealed partial class Workshop
 	/// supplyGeneration has changed, it destroys nail visuals and trimmed meshes and despawns
 	/// staged items with their physics flags restored. It always clears loading.
 	/// </summary>
-	private void JobCleanup(LoadJob j, IEnumerator routine)
+	private void JobCleanup(LoadJob job, IEnumerator routine)
 	{
 		(routine as IDisposable)?.Dispose();
-		if (!j.committed && j.generation == supplyGeneration)
+		if (!job.committed && job.generation == supplyGeneration)
 		{
-			foreach (Fastener pin in j.pins)
+			foreach (Fastener pin in job.pins)
 			{
 				if (pin.Face)
 				{
@@ -468,7 +468,7 @@ internal sealed partial class Workshop
 					Object.Destroy(pin.TrimmedMesh);
 				}
 			}
-			foreach (Item item in j.staged)
+			foreach (Item item in job.staged)
 			{
 				if (item.Pool)
 				{

@@ -38,7 +38,7 @@ internal sealed partial class Workshop
         bool rising = pressed && !tool.Squeezed && tool.Sampled;
         tool.Squeezed = pressed;
         if (!rising) return;
-        Fastener nail = null; Plane remove = default; bool head = false, tipCandidate;
+        Fastener nail = null; Plane remove = default; bool tip = false, tipCandidate;
         // The limit is a squared distance compared against sqrMagnitude. Each accepted candidate
         // lowers it, so the closest end over all nails wins.
         float distance = 0.001225f;
@@ -65,12 +65,12 @@ internal sealed partial class Workshop
                 if (!outerSurface.collider) continue;
                 // How far the nail end sticks out past that outermost surface. A negative value
                 // means the end is buried; the tip tolerates 0.002 of burial and the head 0.02.
-                float target = Vector3.Dot(crossing - outerSurface.point, outside);
-                if (target < -(tipCandidate ? 0.002f : 0.02f)) continue;
+                float protrusion = Vector3.Dot(crossing - outerSurface.point, outside);
+                if (protrusion < -(tipCandidate ? 0.002f : 0.02f)) continue;
                 // Projects the probe onto the protruding segment, clamped between the surface and
-                // the end. For example, with target 0.01 and the probe 0.02 beyond the surface,
+                // the end. For example, with protrusion 0.01 and the probe 0.02 beyond the surface,
                 // the contact lands at 0.01.
-                Vector3 contact = outerSurface.point + outside * Mathf.Clamp(Vector3.Dot(tool.Probe.position - outerSurface.point, outside), 0f, Mathf.Max(target, 0f));
+                Vector3 contact = outerSurface.point + outside * Mathf.Clamp(Vector3.Dot(tool.Probe.position - outerSurface.point, outside), 0f, Mathf.Max(protrusion, 0f));
                 Vector3 deviation = contact - tool.Probe.position;
                 float squared = deviation.sqrMagnitude; if (squared >= distance) continue;
                 Transform nailSpace = pin.Face;
@@ -78,8 +78,7 @@ internal sealed partial class Workshop
                 // Multiplies the world normal by the transpose of the nail's local-to-world linear
                 // map. This keeps the plane perpendicular to the surface in local space even when
                 // the nail is stretched along z.
-                deviation = new Vector3(Vector3.Dot(normal, nailSpace.TransformVector(Vector3.right)), Vector3.Dot(normal, nailSpace.TransformVector(Vector3.up)), Vector3.Dot(normal, nailSpace.TransformVector(Vector3.forward)));
-                Vector3 separating = deviation.normalized;
+                Vector3 separating = new Vector3(Vector3.Dot(normal, nailSpace.TransformVector(Vector3.right)), Vector3.Dot(normal, nailSpace.TransformVector(Vector3.up)), Vector3.Dot(normal, nailSpace.TransformVector(Vector3.forward))).normalized;
                 // A plane through the exit point, in nail-local space, with its positive side
                 // facing away from the wood.
                 Plane cut = new Plane(separating, nailSpace.InverseTransformPoint(outerSurface.point));
@@ -88,9 +87,7 @@ internal sealed partial class Workshop
                 // 0.00005, because nothing would be removed. It also skips when even the smallest
                 // distance is on the outer side, because everything would be removed.
                 if (outerExtent + cut.distance < 0.00005f || inner + cut.distance >= 0f) continue;
-                // head stores tipCandidate, so it is true when the tip end was chosen, and it
-                // selects TipCut below.
-                nail = pin; remove = cut; head = tipCandidate; distance = squared;
+                nail = pin; remove = cut; tip = tipCandidate; distance = squared;
             }
         }
         if (nail == null) return;
@@ -107,7 +104,7 @@ internal sealed partial class Workshop
         if (nail.TrimmedMesh) Object.Destroy(nail.TrimmedMesh);
         nail.TrimmedMesh = mesh; visualRevision++;
         nail.TrimmedSolid = clipped;
-        if (head) nail.TipCut = true;
+        if (tip) nail.TipCut = true;
         else nail.HeadCut = true;
         // A cut end loses its collider because UpdateSupport checks the cut flags.
         UpdateSupport(nail);
@@ -193,15 +190,15 @@ internal sealed partial class Workshop
     /// </summary>
     bool FindNailContact(Item nail, out Collider first, out Vector3 point)
     {
-        Vector3 brad = nail.Probe.forward;
+        Vector3 forward = nail.Probe.forward;
         // Hits beyond the capacity of the shared rays buffer are not seen.
-        int found = Physics.RaycastNonAlloc(nail.Probe.position - brad * 0.025f, brad, rays, 0.05f, SurfaceMask, QueryTriggerInteraction.Ignore);
+        int found = Physics.RaycastNonAlloc(nail.Probe.position - forward * 0.025f, forward, rays, 0.05f, SurfaceMask, QueryTriggerInteraction.Ignore);
         float nearest = float.PositiveInfinity; first = null; point = default;
         for (int index = 0; index < found; index++)
         {
             RaycastHit impact = rays[index];
             float depth = impact.distance - 0.025f;
-            if (NailContact.AtTip(depth, Vector3.Dot(brad, impact.normal)) && !IsTool(impact.rigidbody) && impact.distance < nearest)
+            if (NailContact.AtTip(depth, Vector3.Dot(forward, impact.normal)) && !IsTool(impact.rigidbody) && impact.distance < nearest)
             { first = impact.collider; nearest = impact.distance; point = impact.point; }
         }
         return first;
@@ -293,8 +290,8 @@ internal sealed partial class Workshop
         System.Random random = new System.Random(41);
         for (int frame = 0; frame < pressure.Length; frame++)
         {
-            float time = frame / 24000f, pin = (float)(random.NextDouble() * 2d - 1d), rebound = Mathf.Max(0f, time - 0.039f);
-            pressure[frame] = 0.62f * Mathf.Exp(-time * 145f) * pin + 0.28f * Mathf.Exp(-time * 70f) * Mathf.Sin(time * 1160f) + (time > 0.039f ? 0.22f * Mathf.Exp(-rebound * 190f) * pin : 0f);
+            float time = frame / 24000f, noise = (float)(random.NextDouble() * 2d - 1d), rebound = Mathf.Max(0f, time - 0.039f);
+            pressure[frame] = 0.62f * Mathf.Exp(-time * 145f) * noise + 0.28f * Mathf.Exp(-time * 70f) * Mathf.Sin(time * 1160f) + (time > 0.039f ? 0.22f * Mathf.Exp(-rebound * 190f) * noise : 0f);
         }
         contactClick = AudioClip.Create("Builder contact driver", pressure.Length, 1, 24000, false);
         contactClick.SetData(pressure, 0); return contactClick;
@@ -369,16 +366,16 @@ internal sealed partial class Workshop
     {
         Fastener best = null; float distance = 0.055f * 0.055f;
         Vector3 pad = hammer.Root.TransformPoint(new Vector3(0f, 0.106f, -0.085f));
-        for (int pulled = 0; pulled < nails.Count; pulled++)
+        for (int index = 0; index < nails.Count; index++)
         {
-            Fastener pin = nails[pulled]; if (!pin.Face) continue;
+            Fastener pin = nails[index]; if (!pin.Face) continue;
             if ((pad - pin.Head).sqrMagnitude > 0.045f * 0.045f) continue;
             // Hammer displacement this physics step minus the nail's own motion. A dot below -0.3
             // per second times the step means the hammer moves outward, against the axis.
             Vector3 hammerVelocity = tip - hammer.Last - pin.Velocity(pin.Head) * Time.fixedDeltaTime;
             if (Vector3.Dot(hammerVelocity, pin.Axis) > -0.3f * Time.fixedDeltaTime) continue;
             HelperMethods.SpawnCrate(Catalog.Prefix + pin.Kind, pin.Surface - pin.Axis * (0.08f * pin.Stretch), pin.Face.rotation, Vector3.one, true, null, null);
-            RemoveNail(pulled);
+            RemoveNail(index);
             return;
         }
         foreach (Fastener pin in nails)

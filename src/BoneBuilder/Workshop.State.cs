@@ -40,7 +40,7 @@ internal sealed partial class Workshop
         internal Item item;
         internal Transform parent;
         internal GameObject proxy;
-        internal readonly List<(Collider proxy, Collider real)> shapes = new();
+        internal readonly List<(Collider original, Collider proxy)> shapes = new();
     }
     /// <summary>
     /// A root item with its recorded mass, the member parts, and a local solid and bounds for each
@@ -345,7 +345,7 @@ internal sealed partial class Workshop
 
     private sealed partial class LoadJob
     {
-        public Workshop dj;
+        public Workshop workshop;
         public int generation;
         public List<Item> staged;
         public List<Fastener> pins;

@@ -151,12 +151,12 @@ internal sealed partial class Workshop
             Freeze(item, true);
             // For an assembly the root is moved, and its members follow.
             Item source = groups.TryGetValue(item, out Assembly group) ? group.root : item;
-            // visual is the turn from the item's current rotation to the guide's. The root's
+            // turn takes the item's current rotation to the guide's. The root's
             // offset from the item turns with it: a root 0.5 m along +x, with a 90° yaw, ends 0.5
             // m along -z from the guide position.
-            Quaternion visual = g.rotation * Quaternion.Inverse(item.Root.rotation);
-            Vector3 sourceTarget = g.position + visual * (source.Root.position - item.Root.position);
-            Quaternion sourceRotation = visual * source.Root.rotation;
+            Quaternion turn = g.rotation * Quaternion.Inverse(item.Root.rotation);
+            Vector3 sourceTarget = g.position + turn * (source.Root.position - item.Root.position);
+            Quaternion sourceRotation = turn * source.Root.rotation;
             // The entity teleport, the transform and the body are all set to the same pose, and
             // SyncTransforms makes physics queries see it at once.
             if (source.Root.GetComponent<MarrowEntity>() is { } entity)
@@ -448,10 +448,10 @@ internal sealed partial class Workshop
             float gauge = Mod.Gauge.Value, half = target.Box.size.x * 0.5f;
             if (!(gauge > 0f && gauge < 2f * half - 0.001f)) { HideMark(saw); return; }
             float inset = Mathf.Abs(half - gauge);
-            float height = target.Box.center.x + (locus.x < target.Box.center.x ? -inset : inset);
+            float line = target.Box.center.x + (locus.x < target.Box.center.x ? -inset : inset);
             // The tip must be within 6.5 cm of that line, or no mark is shown.
-            if (Mathf.Abs(height - locus.x) > 0.065f) { HideMark(saw); return; }
-            locus.x = height;
+            if (Mathf.Abs(line - locus.x) > 0.065f) { HideMark(saw); return; }
+            locus.x = line;
         }
         Vector3 dir = target.Root.InverseTransformDirection(saw.Probe.right);
         // Gauged cuts always use x, guided cuts snap to the nearest of 26 directions, and free
@@ -503,8 +503,8 @@ internal sealed partial class Workshop
         }
         // Travel is measured along the blade's forward axis in the board's local space, so moving
         // the board and saw together adds nothing.
-        Vector3 heel = target.Root.InverseTransformDirection(saw.Probe.forward);
-        float travel = saw.HadContact ? Mathf.Abs(Vector3.Dot(local - saw.LastLocal, heel)) : 0f;
+        Vector3 forward = target.Root.InverseTransformDirection(saw.Probe.forward);
+        float travel = saw.HadContact ? Mathf.Abs(Vector3.Dot(local - saw.LastLocal, forward)) : 0f;
         saw.HadContact = true;
         saw.LastLocal = local;
         // Only steps between 0.8 mm and 14 cm count; bigger jumps are taken as teleports and

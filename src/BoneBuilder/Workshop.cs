@@ -204,23 +204,23 @@ internal sealed partial class Workshop
             // part.
             void Copy(Collider source)
             {
-                Collider appearance;
+                Collider proxyCollider;
                 if (source.TryCast<BoxCollider>() is BoxCollider box) {
                     var proxyBox = member.proxy.AddComponent<BoxCollider>();
                     proxyBox.center = box.center;
                     proxyBox.size = box.size;
-                    appearance = proxyBox;
+                    proxyCollider = proxyBox;
                 } else {
                     var proxyMesh = member.proxy.AddComponent<MeshCollider>();
                     proxyMesh.convex = true;
                     proxyMesh.sharedMesh = source.Cast<MeshCollider>().sharedMesh;
-                    appearance = proxyMesh;
+                    proxyCollider = proxyMesh;
                 }
-                appearance.sharedMaterial = source.sharedMaterial;
-                appearance.contactOffset = source.contactOffset;
+                proxyCollider.sharedMaterial = source.sharedMaterial;
+                proxyCollider.contactOffset = source.contactOffset;
                 source.isTrigger = true;
-                member.shapes.Add((source, appearance));
-                proxyOwners[appearance.GetInstanceID()] = item;
+                member.shapes.Add((source, proxyCollider));
+                proxyOwners[proxyCollider.GetInstanceID()] = item;
             }
             assembly.parts.Add(member);
             groups[item] = assembly;
@@ -294,7 +294,7 @@ internal sealed partial class Workshop
                 member.item.Root.SetPositionAndRotation(member.proxy.transform.position, member.proxy.transform.rotation);
         foreach (Fastener pin in nails)
             if (pin.Face != null && pin.A.Stock != null && Together(root, pin.A.Stock)) pin.Face.SetParent(pin.A.Root, true);
-        Vector3 spin = root.Body.angularVelocity, pull = root.Body.velocity, pivot = root.Body.worldCenterOfMass;
+        Vector3 spin = root.Body.angularVelocity, velocity = root.Body.velocity, pivot = root.Body.worldCenterOfMass;
         foreach (Member member in assembly.parts) {
             Item part = member.item;
             groups.Remove(part);
@@ -303,9 +303,9 @@ internal sealed partial class Workshop
                 MoveGrips(part, root, false);
                 // A proxy collider is disabled right away because Destroy only takes effect at the
                 // end of the frame. The original collider stops being a trigger.
-                foreach ((Collider original, Collider appearance) in member.shapes) {
-                    proxyOwners.Remove(appearance.GetInstanceID());
-                    appearance.enabled = false;
+                foreach ((Collider original, Collider proxyCollider) in member.shapes) {
+                    proxyOwners.Remove(proxyCollider.GetInstanceID());
+                    proxyCollider.enabled = false;
                     if (original) original.isTrigger = false;
                 }
                 UnityEngine.Object.Destroy(member.proxy);
@@ -321,7 +321,7 @@ internal sealed partial class Workshop
             if (!part.Frozen) {
                 // Each part gets rigid-body velocity v + ω × r. For example, a spin of (0,1,0)
                 // rad/s and an offset of (1,0,0) m add (0,0,-1) m/s.
-                part.Body.velocity = pull + Vector3.Cross(spin, part.Body.worldCenterOfMass - pivot);
+                part.Body.velocity = velocity + Vector3.Cross(spin, part.Body.worldCenterOfMass - pivot);
                 part.Body.angularVelocity = spin;
             }
             part.SetDistantGrab(!part.Frozen);
