@@ -26,17 +26,17 @@ internal sealed partial class Workshop
     /// iterations; otherwise its defaults return. Distant grab stays on only for pieces that are
     /// neither frozen nor ExternallyAttached.
     /// </summary>
-    void UpdatePulls(Edge pin)
+    void UpdatePulls(Edge edge)
     {
         // B may be absent, so its slot can be null and is skipped below.
-        var pieces = new[] { pin.A.Stock, pin.B?.Stock };
+        var pieces = new[] { edge.A.Stock, edge.B?.Stock };
         for (var i = 0; i < pieces.Length; i++)
         {
             var item = pieces[i];
             if (item == null || !item.Body) continue;
-            // Scans every edge, not just pin, so a piece held by another weld stays stiff after
+            // Scans every edge, not just this one, so a piece held by another weld stays stiff after
             // this one drops. Example: defaults of 6 with high quality on give Max(6, 24) = 24.
-            var welded = edges.Exists(edge => edge.Linked && (edge.A.Stock == item || edge.B?.Stock == item));
+            var welded = edges.Exists(e => e.Linked && (e.A.Stock == item || e.B?.Stock == item));
             item.Body.solverIterations = welded
                 ? Mathf.Max(item.DefaultIterations, Mod.HighQuality.Value ? 24 : 16) : item.DefaultIterations;
             item.Body.solverVelocityIterations = welded
@@ -50,17 +50,17 @@ internal sealed partial class Workshop
     /// edge no longer counts as a weld when iterations are recomputed; the joint is destroyed
     /// afterwards.
     /// </summary>
-    void Disconnect(Edge pin)
+    void Disconnect(Edge edge)
     {
-        if (pin.Linked)
+        if (edge.Linked)
         {
-            if (pin.A.Stock == null || pin.B.Stock == null) graph.Unlink(pin.NodeA, pin.NodeB);
+            if (edge.A.Stock == null || edge.B.Stock == null) graph.Unlink(edge.NodeA, edge.NodeB);
             assemblyChanged = true;
         }
-        pin.Linked = false;
-        UpdatePulls(pin);
-        if (pin.Joint) Object.Destroy(pin.Joint);
-        pin.Joint = null;
+        edge.Linked = false;
+        UpdatePulls(edge);
+        if (edge.Joint) Object.Destroy(edge.Joint);
+        edge.Joint = null;
     }
 
     /// <summary>
@@ -69,8 +69,8 @@ internal sealed partial class Workshop
     /// </summary>
     void RestoreEdges()
     {
-        foreach (var pin in edges)
-            if (!pin.Linked && pin.A.Live && pin.B.Live) Connect(pin);
+        foreach (var edge in edges)
+            if (!edge.Linked && edge.A.Live && edge.B.Live) Connect(edge);
     }
 
     /// <summary>
@@ -83,18 +83,18 @@ internal sealed partial class Workshop
         foreach (var nail in nails)
         {
             var nailMoved = nail.A.Stock == old && plane.GetSide(nail.SurfaceLocal);
-            foreach (var pin in edges)
+            foreach (var edge in edges)
             {
-                if (pin.Owner != nail) continue;
-                var pinMoved = pin.B.Stock == old && plane.GetSide(pin.AnchorB);
+                if (edge.Owner != nail) continue;
+                var anchorMoved = edge.B.Stock == old && plane.GetSide(edge.AnchorB);
                 // An edge is dropped if either its nail or its far anchor moves, because its joint
                 // was built against old.
-                if (nailMoved || pinMoved) Disconnect(pin);
-                if (pinMoved)
+                if (nailMoved || anchorMoved) Disconnect(edge);
+                if (anchorMoved)
                 {
-                    var world = old.Root.TransformPoint(pin.AnchorB);
-                    pin.B = new NailSurface(right.Physical, right);
-                    pin.AnchorB = right.Root.InverseTransformPoint(world);
+                    var world = old.Root.TransformPoint(edge.AnchorB);
+                    edge.B = new NailSurface(right.Physical, right);
+                    edge.AnchorB = right.Root.InverseTransformPoint(world);
                 }
             }
             if (!nailMoved) continue;
@@ -306,28 +306,28 @@ internal sealed partial class Workshop
                 if (!b.cured || b.peer == null || !b.peer.Root || !seam.owner.Root) continue;
                 var a = seam.owner;
                 var other = b.peer;
-                var edge = a.Id < other.Id ? (a.Id, other.Id) : (other.Id, a.Id);
+                var key = a.Id < other.Id ? (a.Id, other.Id) : (other.Id, a.Id);
                 // Add fails for later beads of the same pair, and an existing foamBonds entry
                 // means the edge already exists.
-                if (!liveBonds.Add(edge) || foamBonds.ContainsKey(edge)) continue;
-                var pin = new Edge
+                if (!liveBonds.Add(key) || foamBonds.ContainsKey(key)) continue;
+                var edge = new Edge
                 {
                     FoamA = new NailSurface(a.Physical, a), B = new NailSurface(other.Physical, other),
                     AnchorB = b.peerPoint
                 };
-                foamBonds.Add(edge, pin);
-                edges.Add(pin);
-                Connect(pin);
+                foamBonds.Add(key, edge);
+                edges.Add(edge);
+                Connect(edge);
             }
 
         staleBonds.Clear();
         foreach (var pair in foamBonds)
             if (!liveBonds.Contains(pair.Key)) staleBonds.Add(pair.Key);
-        foreach (var edge in staleBonds)
+        foreach (var key in staleBonds)
         {
             // Disconnect runs only if the edge was still listed in edges.
-            if (edges.Remove(foamBonds[edge])) Disconnect(foamBonds[edge]);
-            foamBonds.Remove(edge);
+            if (edges.Remove(foamBonds[key])) Disconnect(foamBonds[key]);
+            foamBonds.Remove(key);
         }
         if (staleBonds.Count > 0) RestoreEdges();
     }

@@ -518,8 +518,8 @@ internal sealed partial class Workshop
             if (IsTool(hit.rigidbody)) continue;
             NailSurface wood = new NailSurface(hit.collider, StockAt(hit.collider));
             if (!found.Add(wood.Id)) continue;
-            Edge pin = new Edge { Owner = nail, B = wood, AnchorB = wood.Root.InverseTransformPoint(hit.point) };
-            edges.Add(pin); Connect(pin);
+            Edge edge = new Edge { Owner = nail, B = wood, AnchorB = wood.Root.InverseTransformPoint(hit.point) };
+            edges.Add(edge); Connect(edge);
         }
     }
     /// <summary>
@@ -537,40 +537,40 @@ internal sealed partial class Workshop
     /// graph.Link accepts the pair. On any exception the edge is disconnected and the error
     /// rethrown, so the graph and Linked never outlive a failed joint.
     /// </summary>
-    void Connect(Edge pin)
+    void Connect(Edge edge)
     {
-        if (pin.A.Stock != null && pin.B.Stock != null)
+        if (edge.A.Stock != null && edge.B.Stock != null)
         {
-            if (!pin.Linked) { pin.Linked = true; assemblyChanged = true; }
+            if (!edge.Linked) { edge.Linked = true; assemblyChanged = true; }
             return;
         }
-        if (!pin.A.Movable && !pin.B.Movable) return;
-        pin.NodeA = GraphNode(pin.A); pin.NodeB = GraphNode(pin.B);
-        if (!graph.Link(pin.NodeA, pin.NodeB)) return;
-        pin.Linked = true;
+        if (!edge.A.Movable && !edge.B.Movable) return;
+        edge.NodeA = GraphNode(edge.A); edge.NodeB = GraphNode(edge.B);
+        if (!graph.Link(edge.NodeA, edge.NodeB)) return;
+        edge.Linked = true;
         assemblyChanged = true;
         try
         {
-        NailSurface owner = pin.A.Movable ? pin.A : pin.B;
-        NailSurface target = owner == pin.A ? pin.B : pin.A;
-        MountJoint(pin, owner, target, pin.B.Root.TransformPoint(pin.AnchorB));
-        UpdatePulls(pin);
+        NailSurface owner = edge.A.Movable ? edge.A : edge.B;
+        NailSurface target = owner == edge.A ? edge.B : edge.A;
+        MountJoint(edge, owner, target, edge.B.Root.TransformPoint(edge.AnchorB));
+        UpdatePulls(edge);
         }
-        catch { Disconnect(pin); throw; }
+        catch { Disconnect(edge); throw; }
     }
     /// <summary>
     /// Joins the movable side to the target's driver, body or the world at one world point, locking
     /// all six axes. An existing joint between the same bodies is kept as is, and a stale one is
     /// destroyed first.
     /// </summary>
-    void MountJoint(Edge pin, NailSurface owner, NailSurface target, Vector3 point)
+    void MountJoint(Edge edge, NailSurface owner, NailSurface target, Vector3 point)
     {
         Rigidbody body = owner.Stock == null ? owner.Body : Driver(owner.Stock), anchor = target.Stock == null ? target.Body : Driver(target.Stock);
-        ConfigurableJoint joint = pin.Joint;
+        ConfigurableJoint joint = edge.Joint;
         if (joint && joint.GetComponent<Rigidbody>() == body && joint.connectedBody == anchor) return;
         if (joint) Object.Destroy(joint);
         joint = body.gameObject.AddComponent<ConfigurableJoint>();
-        pin.Joint = joint;
+        edge.Joint = joint;
         joint.autoConfigureConnectedAnchor = false;
         joint.connectedBody = anchor;
         joint.anchor = body.transform.InverseTransformPoint(point);
