@@ -583,13 +583,13 @@ internal sealed partial class Workshop
 
                 // The receiver face normal expressed in held-local axes; the source corners lowest
                 // along it are the ones that would touch that face.
-                var pairedSourceFace = Quaternion.Inverse(receiverFrame) * receiverDirection;
+                var localDirection = Quaternion.Inverse(receiverFrame) * receiverDirection;
                 var lowest = float.PositiveInfinity;
                 var contactCorner = default(Vector3);
                 var contacts = 0;
                 foreach (var corner in sourceSolid.Corners)
                 {
-                    var outward = Vector3.Dot(corner, pairedSourceFace);
+                    var outward = Vector3.Dot(corner, localDirection);
                     // Corners within 0.1 mm of the lowest are averaged, so a flat box side gives
                     // its face centre and a single corner gives itself.
                     if (outward < lowest - 0.0001f)

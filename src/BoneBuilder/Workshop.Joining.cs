@@ -242,15 +242,15 @@ internal sealed partial class Workshop
         // from the hit, searched in a box of half-size 7.5 cm.
         var found = Physics.OverlapBoxNonAlloc(surface, Vector3.one * 0.075f, contacts,
             Quaternion.identity, 1024, QueryTriggerInteraction.Ignore);
-        Item peer = null; Vector3 gap = default; var narrow = 0.075f;
+        Item peer = null; Vector3 peerSpot = default; var gapWidth = 0.075f;
         for (var i = 0; i < found; i++)
         {
             var other = StockAt(contacts[i]);
             if (other == null || other == owner) continue;
             var spot = contacts[i].ClosestPoint(surface);
             var distance = (spot - surface).magnitude;
-            if (distance >= narrow) continue;
-            narrow = distance; gap = spot; peer = other;
+            if (distance >= gapWidth) continue;
+            gapWidth = distance; peerSpot = spot; peer = other;
         }
         if (peer == null) return;
         if (seam == null) seams.Add(owner, seam = new Seam { owner = owner });
@@ -258,18 +258,18 @@ internal sealed partial class Workshop
         // The bead sits midway across the gap, with a radius of at least 1.4 cm or 0.6 of the gap.
         // A 5 cm gap gives radius 3 cm and a limit of 0.03²·0.48 ≈ 0.00043, so no bead is added
         // within about 2.1 cm of an existing one.
-        var blend = owner.Root.InverseTransformPoint((surface + gap) * 0.5f);
-        var radius = Mathf.Max(0.014f, narrow * 0.6f);
+        var midpoint = owner.Root.InverseTransformPoint((surface + peerSpot) * 0.5f);
+        var radius = Mathf.Max(0.014f, gapWidth * 0.6f);
         var limit = radius * radius * 0.48f;
         foreach (var old in seam.beads)
-            if ((old.point - blend).sqrMagnitude < limit) return;
+            if ((old.point - midpoint).sqrMagnitude < limit) return;
         // The normal points across the gap toward the peer; for gaps of 1 mm or less the aim
         // direction is used instead.
-        var normal = owner.Root.InverseTransformDirection(narrow > 0.001f ? (gap - surface) / narrow : aim);
+        var normal = owner.Root.InverseTransformDirection(gapWidth > 0.001f ? (peerSpot - surface) / gapWidth : aim);
         seam.beads.Add(new Bead
         {
-            point = blend, ownerPoint = ownerPoint, halfGap = narrow * 0.5f + 0.001f, normal = normal,
-            peer = peer, peerPoint = peer.Root.InverseTransformPoint(gap), born = Time.time, radius = radius
+            point = midpoint, ownerPoint = ownerPoint, halfGap = gapWidth * 0.5f + 0.001f, normal = normal,
+            peer = peer, peerPoint = peer.Root.InverseTransformPoint(peerSpot), born = Time.time, radius = radius
         });
         seam.dirty = true;
         // Keeps the seam being rebuilt for 1.6 s even when it is not dirty.
